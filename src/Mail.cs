@@ -4,6 +4,7 @@ using System.Web;
 using System.Net;
 using System.Net.Mail;
 using BaseClass;
+using Convert = System.Convert;
 using BaseClass.Data;
 
 /// <summary>

@@ -11,6 +11,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Net;
 using BaseClass;
+using Convert = System.Convert;
 
 public class Main
 {

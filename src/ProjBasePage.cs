@@ -453,7 +453,7 @@ public abstract class ProjBasePage : System.Web.UI.Page
         string[] themes = Directory.GetDirectories(Request.PhysicalApplicationPath + @"Css\JQueryUI");
         for (int i = 0; i < themes.Length; i++)
         {
-            string dir = "'" + themes[i].Replace(Request.PhysicalApplicationPath + @"Css\JQueryUI\", "") + "'";
+            string dir = "'" + Path.GetFileName(themes[i]) + "'";
             themes[i] = dir + ":" + dir;
         }
 
@@ -965,8 +965,8 @@ public abstract class ProjBasePage : System.Web.UI.Page
         HSSFCellStyle cellstyle = (HSSFCellStyle)workbook.CreateCellStyle();
         cellstyle.SetFont(sheetFont);
         cellstyle.WrapText = true;
-        cellstyle.Alignment = NPOI.SS.UserModel.HorizontalAlignment.CENTER_SELECTION;
-        cellstyle.FillForegroundColor = HSSFColor.LIGHT_ORANGE.index;
+        cellstyle.Alignment = NPOI.SS.UserModel.HorizontalAlignment.CenterSelection;
+        cellstyle.FillForegroundColor = HSSFColor.LightOrange.Index;
 
 
 
@@ -992,7 +992,7 @@ public abstract class ProjBasePage : System.Web.UI.Page
                 {
                     dataRow.CreateCell(column.Ordinal).SetCellValue(Convert.ToDouble(row[column].ToString()));
                     dataRow.GetCell(column.Ordinal).CellStyle = cellStyle1;
-                    dataRow.GetCell(column.Ordinal).SetCellType(NPOI.SS.UserModel.CellType.NUMERIC);
+                    dataRow.GetCell(column.Ordinal).SetCellType(NPOI.SS.UserModel.CellType.Numeric);
                 }
                 else
                 {
@@ -1060,8 +1060,8 @@ public abstract class ProjBasePage : System.Web.UI.Page
             HSSFCellStyle cellstyle = (HSSFCellStyle)workbook.CreateCellStyle();
             cellstyle.SetFont(sheetFont);
             cellstyle.WrapText = true;
-            cellstyle.Alignment = NPOI.SS.UserModel.HorizontalAlignment.CENTER_SELECTION;
-            cellstyle.FillForegroundColor = HSSFColor.LIGHT_ORANGE.index;
+            cellstyle.Alignment = NPOI.SS.UserModel.HorizontalAlignment.CenterSelection;
+            cellstyle.FillForegroundColor = HSSFColor.LightOrange.Index;
 
 
 
@@ -1089,7 +1089,7 @@ public abstract class ProjBasePage : System.Web.UI.Page
                         dataRow.CreateCell(column.Ordinal).SetCellValue(Convert.ToDouble(row[column].ToString()));
 
                         dataRow.GetCell(column.Ordinal).CellStyle = cellStyle1;
-                        dataRow.GetCell(column.Ordinal).SetCellType(NPOI.SS.UserModel.CellType.NUMERIC);
+                        dataRow.GetCell(column.Ordinal).SetCellType(NPOI.SS.UserModel.CellType.Numeric);
                     }
                     else
                     {

@@ -8,6 +8,7 @@ using System.Web;
 using System.Web.Configuration;
 using System.Web.UI;
 using BaseClass;
+using Convert = System.Convert;
 using BaseClass.Data;
 using BaseClass.Text;
 using System.Text.RegularExpressions;
