@@ -12,7 +12,7 @@ pg_ctlcluster $(pg_lsclusters -h | awk 'NR==1 {print $1" "$2}') start 2>/dev/nul
 if ! PGPASSWORD=proj psql -h 127.0.0.1 -U proj -d proj -qtAc 'select 1' >/dev/null 2>&1; then
   bash scripts/setup-db.sh
 fi
-mkdir -p "$run/root" "$run/mail"
+mkdir -p "$run/root" "$run/mail/cur" "$run/mail/new" "$run/mail/tmp"
 pkill -f 'fastcgi-mono-server4.exe /applications=/Proj_admin' || true
 pkill -f 'aiosmtpd -n -l 127.0.0.1:2525' || true
 [ -f "$run/nginx.pid" ] && kill "$(cat "$run/nginx.pid")" 2>/dev/null || true

@@ -7,6 +7,7 @@ using Data = BaseClass.Data;
 /// <summary>
 /// UserInfo 的摘要描述
 /// </summary>
+[Serializable]
 public class UserInfo
 {
     #region "public var"
