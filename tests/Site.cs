@@ -56,7 +56,8 @@ public class Site
 
     public string[] Lines(string opAndQuery)
     {
-        return Call(opAndQuery).TrimEnd('\n').Split('\n');
+        string c = Call(opAndQuery);
+        return (c.EndsWith("\n") ? c.Substring(0, c.Length - 1) : c).Split('\n');
     }
 
     /// <summary>Signs in through the sign-in page; true when it sent the user on.</summary>

@@ -11,6 +11,7 @@ public class WebTests
     [Fact]
     public void W1_SignInChecksThePassword()
     {
+        Site.Sql("delete from SYS_USERATTACH where UA_ID='demo'");
         Site s = new Site();
         Assert.True(s.SignIn("demo", "demo1234"));
         Assert.EndsWith(Program + "?first=true", s.Location);

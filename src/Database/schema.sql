@@ -1,6 +1,7 @@
 -- Every table and column that the App_Code layer's SQL names. Dates the code fills as text:
 -- AD "yyyyMMdd" (COUNT_DATE, REC_*DATE, AT_TRANSDATE), AD "yyyyMM" (CP_YM),
--- ROC "yyyMMdd" (UB_/GRP_ dates, EL_DATE).
+-- ROC "yyyMMdd" (UB_/GRP_ dates, EL_DATE). CU_VISITTIME is text: DoStatistics writes '' when a
+-- user has no log rows, which SQL Server stores as 0 in an int column and isnull() reads as 0.
 create table SYS_CONN (
     CONN_DSNNAME varchar(50) not null, CONN_SERVER varchar(100), CONN_DATABASE varchar(100),
     CONN_UID varchar(50), CONN_PWD varchar(50), CONN_DSN varchar(500), CONN_FLAG varchar(10),
@@ -62,7 +63,7 @@ create table SYS_COUNT (
     COUNT_TODAYTOTAL int, COUNT_TOTAL int, COUNT_ONLINE int, primary key (COUNT_SYSTYPE, COUNT_DATE));
 create table SYS_COUNTUSER (
     CU_SYSTYPE varchar(20) not null, CU_USERID varchar(50) not null, CU_VISIT int, CU_PAGE int,
-    CU_VISITTIME int, CU_UPDDATE timestamp, CU_UPDUSER varchar(50), primary key (CU_SYSTYPE, CU_USERID));
+    CU_VISITTIME varchar(10), CU_UPDDATE timestamp, CU_UPDUSER varchar(50), primary key (CU_SYSTYPE, CU_USERID));
 create table SYS_COUNTPAGE (
     CP_SYSTYPE varchar(20) not null, CP_YM varchar(6) not null, CP_PAGENO varchar(50) not null,
     CP_VISIT int, CP_UPDDATE timestamp, CP_UPDUSER varchar(50), primary key (CP_SYSTYPE, CP_YM, CP_PAGENO));

@@ -182,5 +182,5 @@
 <!DOCTYPE html>
 <html>
 <head runat="server"><title></title></head>
-<body><pre id="out"><%= HttpUtility.HtmlEncode(sOut) %></pre></body>
+<body><form runat="server"><pre id="out"><%= HttpUtility.HtmlEncode(sOut) %></pre></form></body>
 </html>
