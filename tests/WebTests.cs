@@ -70,6 +70,27 @@ public class WebTests
         {
             Site.Sql("delete from SYS_PGMGRP where PG_GRPID='staff'");
         }
+
+        // A grant to a group of the user's counts while the group is in force (ROC dates).
+        Site.Sql("delete from SYS_GRP where GRP_ID like 'W3%'");
+        Site.Sql("delete from SYS_GRPUSER where GU_GRPID like 'W3%'");
+        Site.Sql("insert into SYS_GRP values ('admin','W3OPEN',1,'1000101',''), ('admin','W3ENDED',1,'1000101','1100101')");
+        Site.Sql("insert into SYS_GRPUSER values ('admin','W3OPEN','w3user'), ('admin','W3ENDED','w3user')");
+        try
+        {
+            Site.Sql("insert into SYS_PGMGRP (PG_SYSTYPE, PG_PGMID, PG_GRPID) values ('admin','MAIN01','W3ENDED')");
+            Site ended = new Site();
+            Assert.True(ended.SignIn("w3user", "pw"));
+            Assert.Contains("l10n_Common.accessDeny", ended.Get(Program));
+            Site.Sql("insert into SYS_PGMGRP (PG_SYSTYPE, PG_PGMID, PG_GRPID) values ('admin','MAIN01','W3OPEN')");
+            Site open = new Site();
+            Assert.True(open.SignIn("w3user", "pw"));
+            Assert.Contains("<h1 id=\"program\">系統首頁</h1>", open.Get(Program));
+        }
+        finally
+        {
+            Site.Sql("delete from SYS_PGMGRP where PG_GRPID like 'W3%'");
+        }
     }
 
     [Fact]

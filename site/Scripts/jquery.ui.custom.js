@@ -42,10 +42,13 @@ function closeBlockUI() {
     if (d) d.parentNode.removeChild(d);
 }
 
+// The site's root, from where this script was loaded.
+var appRoot = (document.currentScript ? document.currentScript.src : '').replace(/Scripts\/[^\/]*$/, '');
+
 // Sends the page to sign-out with timeout=auto when the session's time is up.
 function setDefaultTimeOut(ms) {
     clearTimeout(window.sessionTimer);
     window.sessionTimer = setTimeout(function () {
-        window.location.href = window.location.pathname.replace(/\/[^\/]*\/[^\/]*\/[^\/]*$/, '') + '/Modules/Main/LogOut.aspx?timeout=auto';
+        window.location.href = appRoot + 'Modules/Main/LogOut.aspx?timeout=auto';
     }, ms);
 }
