@@ -550,7 +550,7 @@ public abstract class ProjBasePage : System.Web.UI.Page
         if (DateTime.TryParseExact(Time, "MMddHHmm", new CultureInfo("zh-TW"), DateTimeStyles.None, out dtServer))
         {
             DateTime dtNow = System.DateTime.Now;
-            int iMinute = int.Parse(new TimeSpan(dtServer.Ticks - dtNow.Ticks).Minutes.ToString());
+            int iMinute = (int)new TimeSpan(dtServer.Ticks - dtNow.Ticks).TotalMinutes;
             if (iMinute >= -5 && iMinute <= 5)
             {
                 result = true;

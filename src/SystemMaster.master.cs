@@ -263,7 +263,7 @@ public abstract class ProjMasterPage : System.Web.UI.MasterPage
 
                 if (dt.Rows.Count == 1)
                 {
-                    nCloseMinute = (dt.Rows[0]["CM_CLOSEMINUTE"].ToString() == "null" || dt.Rows[0]["CM_CLOSEMINUTE"].ToString() == "0") ? nCloseMinute : Convert.ToInt16(dt.Rows[0]["CM_CLOSEMINUTE"].ToString());
+                    nCloseMinute = (dt.Rows[0]["CM_CLOSEMINUTE"].ToString() == "" || dt.Rows[0]["CM_CLOSEMINUTE"].ToString() == "0") ? nCloseMinute : Convert.ToInt16(dt.Rows[0]["CM_CLOSEMINUTE"].ToString());
                     // 99 is treated as "do not auto-close", so the message box overload without a
                     // close time is used.
                     if (nCloseMinute == 99)

@@ -281,7 +281,7 @@ public class CallTests
         string[] lines = s.Lines("helpers&plain=a+b%2Bc&n=41&aes=" + aes + "&text=" + Site.E("hello 世界") + "&grp=nobody&minutes=9");
         Assert.Equal(new[] { "a b+c", "42", "a b+c", "none", Enc("hello 世界"), "hello 世界", "2", Site.Root + "Modules/Main/Default.aspx", "False" }, lines.Take(9));
         Assert.Equal("'nobody',''", lines[9]);
-        Assert.Equal(new[] { "False", "False", Site.Root + "Themes/style1" }, lines.Skip(10).Take(3));
+        Assert.Equal(new[] { "False", "False", "False", Site.Root + "Themes/style1" }, lines.Skip(10).Take(4));
         Assert.Contains("newAlert('它\\'s \\\"quoted\\\"');return false;", page);
         Assert.Contains("newCommercial(\"公告\",3);", page);
         Assert.Contains("showBlockUI()", page);
@@ -294,7 +294,7 @@ public class CallTests
         Assert.Contains("var started=1;", page);
         Assert.Contains("<pre id=\"out\">a b+c\n42\na b+c\nnone\n", page);
         Assert.Contains("\nTrue\n'demo','manager'", page.Replace("&#39;", "'"));
-        Assert.Contains("\nTrue\nFalse\n", page);
+        Assert.Contains("\nTrue\nFalse\nFalse\n", page);
     }
 
     [Fact]

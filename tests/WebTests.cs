@@ -152,6 +152,10 @@ public class WebTests
 
             Assert.DoesNotContain("newCommercial", b.Get(Program));
 
+            // An announcement without a close time closes after the default 5 minutes.
+            Site.Sql("update SYS_COMMERCIAL set CM_CLOSEMINUTE=null where CM_SN=1");
+            Assert.Contains("newCommercial(\"公告一\",5);", b.Get(Program + "?first=true"));
+
             Site.Sql("insert into SYS_COMMERCIAL values ('admin', 3, 't', '公告二', localtimestamp - interval '1 hour', localtimestamp + interval '1 hour', 99)");
             Assert.Contains("newAlert('公告一<br/>公告二<br/>')", b.Get(Program + "?first=true"));
 

@@ -105,6 +105,7 @@
                 Line(ChkAuthority("MAIN01", Q("grp")));
                 Line(GetAuthorityQueryString(Q("grp")));
                 Line(ChkTimePermission(DateTime.Now.AddMinutes(int.Parse(Q("minutes"))).ToString("MMddHHmm")));
+                Line(ChkTimePermission(DateTime.Now.AddMinutes(62).ToString("MMddHHmm")));
                 Line(ChkTimePermission("bad"));
                 Line(GetPageAbsoluteThemeRoot());
                 Line(GetSysDateTimeString());
