@@ -120,7 +120,7 @@ namespace BaseClass.Text
     public static class Encryption
     {
         /// <summary>What a failed decode answers; GetQueryString treats a value holding it as absent.</summary>
-        public const string InvalidLength = "Base-64 字元陣列的無效長度。";
+        const string InvalidLength = "Base-64 字元陣列的無效長度。";
 
         public static string AESEncode(string text, string key)
         {

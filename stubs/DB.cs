@@ -219,7 +219,7 @@ namespace BaseClass.Data
         /// The T-SQL that PostgreSQL cannot parse: "select top N" becomes "limit N", [name] a quoted
         /// name, and the bare first argument of dateadd, datediff and convert a string.
         /// </summary>
-        public static string Translate(string sql)
+        static string Translate(string sql)
         {
             Match top = Regex.Match(sql, @"^\s*select\s+top\s+(\d+)\s", RegexOptions.IgnoreCase);
             if (top.Success)

@@ -23,7 +23,7 @@ namespace EO.Pdf
 
     public static class PdfPageSizes
     {
-        public static readonly SizeF A4 = new SizeF(8.27f, 11.69f);
+        public static readonly SizeF A4 = new SizeF(595.2f, 841.8f);
     }
 
     public class HtmlToPdfOptions
