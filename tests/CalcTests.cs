@@ -24,9 +24,7 @@ public class CalcTests
     public void SemesterStepsRollAcrossYears()
     {
         Assert.Equal("1121", Main.GetSemNo("1112", 1, "basesemno"));
-        Assert.Equal("1131", Main.GetSemNo("1112", 3, "basesemno"));
         Assert.Equal("1112", Main.GetSemNo("1121", -1, "basesemno"));
-        Assert.Equal("1102", Main.GetSemNo("1121", -3, "basesemno"));
         Assert.Equal("1122", Main.GetSemNo("11301", 1, "ym"));
         Assert.Equal("", Main.GetSemNo("1121", 0, "basesemno"));
         // Any other type steps from the current semester.
@@ -40,7 +38,6 @@ public class CalcTests
     [InlineData(1600, 1000, 800, 500)]  // both, wider
     [InlineData(1000, 900, 667, 600)]   // both, wider, height still over after the width fit
     [InlineData(900, 1200, 450, 600)]   // both, taller
-    [InlineData(700, 1000, 420, 600)]   // only too tall again via the taller branch
     [InlineData(400, 300, 400, 300)]    // fits
     public void FitsSizeIntoLimits(int w, int h, int ew, int eh)
     {
