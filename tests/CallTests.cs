@@ -302,7 +302,7 @@ public class CallTests
     {
         Site s = new Site();
         s.Get(Site.Calls + "excel&name=" + Site.E("名單"));
-        string disposition = string.Join("", s.Last.Content.Headers.GetValues("Content-Disposition"));
+        string disposition = s.Disposition;
         Assert.Equal("attachment; filename=\"名單.xls\"", Encoding.GetEncoding("big5").GetString(Encoding.GetEncoding(28591).GetBytes(disposition)));
         System.Data.DataTable dt = ProjBasePage.RenderDataTableFromExcel(s.Last.Content.ReadAsStreamAsync().Result, "名單", 0);
         Assert.Equal("姓名", dt.Columns[0].ColumnName);
@@ -316,11 +316,12 @@ public class CallTests
         string doc = s.Get(Site.Calls + "worddoc&file=letter.xml&p_applydate=2026/12/14&p_applicant=" + Site.E("王小明"));
         Assert.Contains("<w:t>申請日期：2026/12/14，申請人：王小明</w:t>", doc);
         Assert.EndsWith("</w:document>\n", doc);
-        Assert.Equal("attachment; filename=\"letter.doc\"", string.Join("", s.Last.Content.Headers.GetValues("Content-Disposition")));
+        Assert.Equal("attachment; filename=\"letter.doc\"", s.Disposition);
         Assert.Equal(new[] { "letter.xml", "report.rpt" }, Directory.GetFiles(Path.Combine(Site.Dir, "Tests/Calls/rpt")).Select(Path.GetFileName).OrderBy(f => f));
 
-        Assert.Contains("missing.xml", s.Get(Site.Calls + "worddoc&file=missing.xml"));
-        Assert.Contains("newAlert(", s.Get(Site.Calls + "worddoc&file=missing.xml"));
+        string missing = s.Get(Site.Calls + "worddoc&file=missing.xml");
+        Assert.Contains("missing.xml", missing);
+        Assert.Contains("newAlert(", missing);
     }
 
     [Fact]
@@ -329,14 +330,14 @@ public class CallTests
         Site s = new Site();
         string pdf = s.Get(Site.Calls + "crystal&file=report.rpt&name=Scores&mode=attach&p_title=T1");
         Assert.Equal("application/pdf", s.Last.Content.Headers.ContentType.MediaType);
-        Assert.Equal("attachment; filename=\"Scores.pdf\"", string.Join("", s.Last.Content.Headers.GetValues("Content-Disposition")));
+        Assert.Equal("attachment; filename=\"Scores.pdf\"", s.Disposition);
         Assert.StartsWith("%PDF-1.4", pdf);
         Assert.Contains("(report) ' (title=T1) ' (Row1) '", pdf);
         Assert.EndsWith("%%EOF\n", pdf);
         s.Get(Site.Calls + "crystal&file=report.rpt&name=Scores.pdf&mode=blank");
-        Assert.Equal("inline; filename=\"Scores.pdf\"", string.Join("", s.Last.Content.Headers.GetValues("Content-Disposition")));
+        Assert.Equal("inline; filename=\"Scores.pdf\"", s.Disposition);
         s.Get(Site.Calls + "crystal&file=report.rpt&name=Scores&mode=blockUI");
-        Assert.Equal("inline; filename=\"Scores.pdf\"", string.Join("", s.Last.Content.Headers.GetValues("Content-Disposition")));
+        Assert.Equal("inline; filename=\"Scores.pdf\"", s.Disposition);
 
         string attach = s.Get(Site.Calls + "crystal&file=missing.rpt&name=x&mode=attach");
         Assert.Contains("newAlert('Load report failed:", attach);

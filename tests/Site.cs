@@ -46,6 +46,8 @@ public class Site
 
     public string Location { get { return Last.Headers.Location == null ? "" : Last.Headers.Location.ToString(); } }
 
+    public string Disposition { get { return string.Join("", Last.Content.Headers.GetValues("Content-Disposition")); } }
+
     /// <summary>Runs one op of the caller page and gives what it showed.</summary>
     public string Call(string opAndQuery)
     {
