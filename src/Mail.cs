@@ -621,7 +621,8 @@ public class FileManager
             {
                 using (System.Drawing.Bitmap newImage = new System.Drawing.Bitmap(Width, Height, oldimg.PixelFormat))
                 {
-                    newImage.SetResolution(oldimg.HorizontalResolution, oldimg.VerticalResolution);
+                    if (oldimg.HorizontalResolution > 0 && oldimg.VerticalResolution > 0)
+                        newImage.SetResolution(oldimg.HorizontalResolution, oldimg.VerticalResolution);
                     using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(newImage))
                     {
                         // 高質量插值法

@@ -237,6 +237,8 @@ public class Main
         Stream stream = response.GetResponseStream(); //此時cookie由CookieContainer帶出來了
         StreamReader reader = new StreamReader(stream, System.Text.Encoding.Default);
         string strResponse = reader.ReadToEnd(); //讀取頁面
+        reader.Close();
+        response.Close();
         int iStart, iEnd;
 
         switch (sType)

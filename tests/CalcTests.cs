@@ -79,6 +79,9 @@ public class CalcTests
         resized.Position = 0;
         using (Image r = Image.FromStream(resized))
             Assert.Equal(new Size(50, 25), r.Size);
+        // The resized JPEG gives no resolution; "resize, then crop" must still give a picture.
+        using (Bitmap c = new Bitmap(new MemoryStream(FileManager.crop(resized.ToArray(), 20, 10, 5, 5))))
+            Assert.Equal(new Size(20, 10), c.Size);
 
         img = Drawn();
         MemoryStream best = FileManager.compressImage(ref img, 100, 50, 100);

@@ -11,7 +11,8 @@ using Xunit;
 // page on the started site.
 public class CallTests
 {
-    /// <summary>A target system on loopback: its sign-in page carries the viewstate fields, and a post gets Reply.</summary>
+    /// <summary>A target system on loopback that keeps its connections alive, as a web server does: its sign-in
+    /// page carries the viewstate fields, and a post gets Reply.</summary>
     class Target : IDisposable
     {
         readonly HttpListener m_Listener = new HttpListener();
@@ -43,6 +44,7 @@ public class CallTests
                     text = Reply;
                 }
                 byte[] b = Encoding.UTF8.GetBytes(text);
+                c.Response.ContentLength64 = b.Length;
                 c.Response.OutputStream.Write(b, 0, b.Length);
                 c.Response.Close();
             }
