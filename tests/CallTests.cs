@@ -53,14 +53,12 @@ public class CallTests
         public void Dispose() { m_Listener.Close(); }
     }
 
-    static string Enc(string s) { return BaseClass.Text.Encryption.AESEncode(s, "ProjSystem"); }
-
     [Fact]
     public void L1_ProxySignInPostsTheFormAndReadsTheReply()
     {
         Site.Sql("delete from SYS_USERATTACH where UA_ID='demo'");
         Site.Sql("delete from SYS_USERPROFILE where UPF_USERID='demo'");
-        Site.Sql("insert into SYS_USERPROFILE (UPF_USERID, UPF_ROCID) values ('demo', ?)", Enc("A123456789"));
+        Site.Sql("insert into SYS_USERPROFILE (UPF_USERID, UPF_ROCID) values ('demo', ?)", Site.Enc("A123456789"));
         Site s = new Site();
         s.Call("login&id=demo");
         using (Target t = new Target(18091))
@@ -278,10 +276,10 @@ public class CallTests
     {
         Site s = new Site();
         s.Call("login&id=demo");
-        string aes = Enc("a b+c");
+        string aes = Site.Enc("a b+c");
         string page = s.Get(Site.Calls + "helpers&plain=a+b%2Bc&n=41&aes=" + aes + "&text=" + Site.E("hello 世界") + "&grp=demo&minutes=3");
         string[] lines = s.Lines("helpers&plain=a+b%2Bc&n=41&aes=" + aes + "&text=" + Site.E("hello 世界") + "&grp=nobody&minutes=9");
-        Assert.Equal(new[] { "a b+c", "42", "a b+c", "none", Enc("hello 世界"), "hello 世界", "2", Site.Root + "Modules/Main/Default.aspx", "False" }, lines.Take(9));
+        Assert.Equal(new[] { "a b+c", "42", "a b+c", "none", Site.Enc("hello 世界"), "hello 世界", "2", Site.Root + "Modules/Main/Default.aspx", "False" }, lines.Take(9));
         Assert.Equal("'nobody',''", lines[9]);
         Assert.Equal(new[] { "False", "False", "False", Site.Root + "Themes/style1" }, lines.Skip(10).Take(4));
         Assert.Contains("newAlert('它\\'s \\\"quoted\\\"');return false;", page);
@@ -364,7 +362,7 @@ public class CallTests
         Site.Sql("delete from SYS_USERATTACH");
         Site.Sql("delete from SYS_USERBASE where UB_USERID like 'Z6789%' or UB_USERID in ('att1')");
         Site.Sql("delete from SYS_USERPROFILE where UPF_USERID like 'Z6789%' or UPF_USERID='demo'");
-        Site.Sql("insert into SYS_USERPROFILE (UPF_USERID, UPF_ROCID, UPF_EMAIL1) values ('demo', ?, 'demo@example.com')", Enc("A123456789"));
+        Site.Sql("insert into SYS_USERPROFILE (UPF_USERID, UPF_ROCID, UPF_EMAIL1) values ('demo', ?, 'demo@example.com')", Site.Enc("A123456789"));
         Site.Sql("insert into SYS_USERATTACH values ('admin', 'demo', 'att1'), ('staff', 'demo', 'att1')");
         Site.AddUser("att1", "t");
         try
@@ -390,7 +388,7 @@ public class CallTests
 
         Assert.Equal(new[] { "Z678901", "Z678901" }, s.Lines("newid&rocid=Z223456789&p_@UB_NAME=" + Site.E("新人") + "&p_@UPF_BIRTH=0800101"));
         Assert.Equal("新人|staff|0|0800101|demo", Site.Scalar("select UB_NAME || '|' || UB_SYSTYPE || '|' || UPF_GENDER || '|' || UPF_BIRTH || '|' || UB_UPDUSER from SYS_USERBASE join SYS_USERPROFILE on UPF_USERID=UB_USERID where UB_USERID='Z678901'"));
-        Assert.Equal(Enc("Z223456789"), Site.Scalar("select UB_PWD from SYS_USERBASE where UB_USERID='Z678901'"));
+        Assert.Equal(Site.Enc("Z223456789"), Site.Scalar("select UB_PWD from SYS_USERBASE where UB_USERID='Z678901'"));
         // The first account has no dates, so it is not active and a second one is made.
         Assert.Equal(new[] { "Z678902", "Z678902" }, s.Lines("newid&rocid=Z223456789"));
         // An active account of the same ID number is found again.

@@ -71,6 +71,9 @@ public class Site
 
     public static string E(string s) { return Uri.EscapeDataString(s); }
 
+    /// <summary>AESEncode with the system key, as the site stores passwords and IDs and passes values.</summary>
+    public static string Enc(string s) { return BaseClass.Text.Encryption.AESEncode(s, "ProjSystem"); }
+
     public static DataTable Sql(string sql, params object[] args)
     {
         using (OdbcConnection conn = new OdbcConnection(ConnectionString))
@@ -95,7 +98,7 @@ public class Site
     {
         Sql("delete from SYS_USERBASE where UB_USERID=?", id);
         Sql("insert into SYS_USERBASE (UB_USERID, UB_PWD, UB_NAME, UB_DEPT, UB_SYSTYPE, UB_GROUP) values (?,?,?,?,?,?)",
-            id, BaseClass.Text.Encryption.AESEncode("pw", "ProjSystem"), "使用者" + id, "D01", "admin", group);
+            id, Enc("pw"), "使用者" + id, "D01", "admin", group);
     }
 
     public static string ErrorLogText()

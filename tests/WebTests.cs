@@ -38,7 +38,7 @@ public class WebTests
         Assert.Equal(Site.Root + "Modules/Main/Login.aspx?timeout=out", s.Location);
         Assert.Contains("case 'out':", s.Get(s.Location));
 
-        string last = BaseClass.Text.Encryption.AESEncode(Site.Root + "Modules/Main/Login.aspx?x=1&timeout=auto", "ProjSystem");
+        string last = Site.Enc(Site.Root + "Modules/Main/Login.aspx?x=1&timeout=auto");
         s.Get(Program + "?lasturl=" + last);
         Assert.Equal(Site.Root + "Modules/Main/Login.aspx?x=1&timeout=out", s.Location);
 
