@@ -139,15 +139,13 @@ public class UserInfo
             sNewID = GetAttachID(userId, sysKind);
 
             //若為沒附加功能的使用者：登入時-->沒附加功能ID,登入後-->登入者的系統整合帳號
-            if (sNewID == "")
+            if (drLogin != null && sNewID == "")
             {
                 DataRow drR2 = dtLogin.NewRow();
                 drR2["login_UserId"] = drLogin["USERID"].ToString().Trim();
                 drR2["login_UserName"] = drLogin["NAME"].ToString().Trim();
                 drR2["login_DeptCode"] = drLogin["DEPT"].ToString().Trim();
-                // DeptName is filled with the department code, not a looked-up name. GetDeptName
-                // is the method that turns a code into a name.
-                drR2["login_DeptName"] = drLogin["DEPT"].ToString().Trim();
+                drR2["login_DeptName"] = GetDeptName(drLogin["DEPT"].ToString().Trim());
                 drR2["login_SysType"] = drLogin["SYSTYPE"].ToString().Trim();
                 // Reads the role that sits at the same position as sysKind in the comma list of
                 // system types. See SplitGroupName for the alignment rule.
@@ -155,38 +153,37 @@ public class UserInfo
                 drR2["UserId"] = drLogin["USERID"].ToString().Trim();
                 drR2["UserName"] = drLogin["NAME"].ToString().Trim();
                 drR2["DeptCode"] = drLogin["DEPT"].ToString().Trim();
-                drR2["DeptName"] = drLogin["DEPT"].ToString().Trim();
+                drR2["DeptName"] = GetDeptName(drLogin["DEPT"].ToString().Trim());
                 UserInfo UserInfo = new UserInfo(drR2);
 
                 return UserInfo.GetCurrent();
             }
 
             //若使用者具有附加功能之ID(附加功能，不需再區分顯示系統資訊及登入系統資訊)
-            if (sNewID != "")
+            if (drLogin != null && sNewID != "")
             {
                 //登入時-->登入系統整合帳號，登入後-->附加功能ID
                 DataRow drR1 = dtLogin.NewRow();
                 drR1["login_UserId"] = drLogin["USERID"].ToString().Trim();
                 drR1["login_UserName"] = drLogin["NAME"].ToString().Trim();
                 drR1["login_DeptCode"] = drLogin["DEPT"].ToString().Trim();
-                drR1["login_DeptName"] = drLogin["DEPT"].ToString().Trim();
+                drR1["login_DeptName"] = GetDeptName(drLogin["DEPT"].ToString().Trim());
                 drR1["login_SysType"] = drLogin["SYSTYPE"].ToString().Trim();
                 drR1["login_Group"] = SplitGroupName(drLogin["SYSTYPE"].ToString(), drLogin["GROUP"].ToString(), sysKind);
 
-                // The linked ID must also exist in SYS_USERBASE. ProjSystem returns null
-                // otherwise.
-                drNew = ProjSystem(sNewID);
+                // A linked ID with no SYS_USERBASE row shows the signed-in account itself.
+                drNew = ProjSystem(sNewID) ?? drLogin;
                 drR1["UserId"] = drNew["USERID"].ToString().Trim();
                 drR1["UserName"] = drNew["NAME"].ToString().Trim();
                 drR1["DeptCode"] = drNew["DEPT"].ToString().Trim();
-                drR1["DeptName"] = drNew["DEPT"].ToString().Trim();
+                drR1["DeptName"] = GetDeptName(drNew["DEPT"].ToString().Trim());
                 UserInfo UserInfo = new UserInfo(drR1);
 
                 return UserInfo.GetCurrent();
             }
 
-            // Reached only if neither branch returns. The two conditions cover every string value
-            // of sNewID, so this leaves the logged-out placeholder in the session.
+            // Reached when the ID has no account row (or its query failed): this leaves the
+            // logged-out placeholder in the session.
             new UserInfo(null);
             return UserInfo.GetCurrent();
         }
@@ -255,10 +252,9 @@ public class UserInfo
                     {
                         if (dtLogin.Rows[0]["OLD_TYPE"].ToString() != "")
                         {
-                            // The test is a substring check against the original type list. With
-                            // OLD_TYPE "staff,admin", an added type "adm" is skipped because
-                            // "admin" contains it.
-                            if ((dtLogin.Rows[0]["OLD_TYPE"].ToString()).Contains(dr["ADD_SYSTYPE"].ToString()) == false)
+                            // A type already in the original comma list is skipped. With OLD_TYPE
+                            // "staff,admin", an added type "adm" is still appended.
+                            if (("," + dtLogin.Rows[0]["OLD_TYPE"].ToString() + ",").Contains("," + dr["ADD_SYSTYPE"].ToString() + ",") == false)
                             {
                                 dtLogin.Rows[0]["SYSTYPE"] += "," + dr["ADD_SYSTYPE"].ToString();
                                 // GROUP receives one entry for every type appended to SYSTYPE,
@@ -271,12 +267,13 @@ public class UserInfo
                             }
                         }
 
-                        // When the stored type is empty, each extra row overwrites instead of
-                        // appending. Only the last row of dtTmp survives in SYSTYPE and GROUP.
+                        // When the stored type is empty, the first extra row starts SYSTYPE and
+                        // GROUP and each later one is appended, as above.
                         if (dtLogin.Rows[0]["OLD_TYPE"].ToString() == "")
                         {
-                            dtLogin.Rows[0]["SYSTYPE"] = dr["ADD_SYSTYPE"].ToString();
-                            dtLogin.Rows[0]["GROUP"] = (GetAttachID(userId, dr["ADD_SYSTYPE"].ToString()) != "" ? dr["ADD_SYSTYPE"].ToString() : "");
+                            bool bFirst = dtLogin.Rows[0]["SYSTYPE"].ToString() == "";
+                            dtLogin.Rows[0]["SYSTYPE"] = (bFirst ? "" : dtLogin.Rows[0]["SYSTYPE"] + ",") + dr["ADD_SYSTYPE"].ToString();
+                            dtLogin.Rows[0]["GROUP"] = (bFirst ? "" : dtLogin.Rows[0]["GROUP"] + ",") + (GetAttachID(userId, dr["ADD_SYSTYPE"].ToString()) != "" ? dr["ADD_SYSTYPE"].ToString() : "");
                         }
                     }
                 }
@@ -1012,7 +1009,7 @@ public class UserInfo
             //逾期未登出(預設60分鐘)
             strSQL = "";
             strSQL += " select  ";
-            strSQL += " LOG_USERID";
+            strSQL += " distinct LOG_USERID";
             strSQL += " from SYS_LOG";
             strSQL += " where LOG_END is null";
             // dateadd(minute, Timeout, LOG_START) is the cutoff. With a timeout of 60, a session
@@ -1027,8 +1024,8 @@ public class UserInfo
             {
                 foreach (DataRow dr1 in dtTmp.Rows)
                 {
-                    // DoStatistics deletes this user's log rows. Every open session of the user is
-                    // closed on the first call.
+                    // Each user is listed once: DoStatistics closes every open session of the user
+                    // and deletes the user's log rows.
                     DoStatistics(dr1["LOG_USERID"].ToString(), "kick");
                 }
             }

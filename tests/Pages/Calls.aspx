@@ -154,7 +154,7 @@
             case "login":
                 UserInfo.UserLogin(Q("id"), ProjSettings.SystemKind);
                 ProjMasterPage.SetLoginSystem(Q("id"));
-                Line(UserInfo.GetCurrent().login_Group + "|" + UserInfo.GetCurrent().UserId);
+                Line(UserInfo.GetCurrent().login_Group + "|" + UserInfo.GetCurrent().UserId + "|" + UserInfo.GetCurrent().login_SysType);
                 break;
             case "newid":
                 Line(UserInfo.GetNewID(Q("rocid")));
