@@ -242,8 +242,8 @@ public class ProjSettings
                                     str + ";User ID=" + AAA.Split('=')[1].ToString();
                                 break;
                             case "Pwd":
-                                str = str == "" ? str + "Password=" + AAA.Split('=')[1].ToString() :
-                                    str + ";Password=" + AAA.Split('=')[1].ToString();
+                                str = str == "" ? str + "Password=" + AAA.Substring(AAA.IndexOf('=') + 1) :
+                                    str + ";Password=" + AAA.Substring(AAA.IndexOf('=') + 1);
                                 break;
                         }
                     }
@@ -328,8 +328,8 @@ public class ProjSettings
                                     str + ";User ID=" + AAA.Split('=')[1].ToString();
                                 break;
                             case "Pwd":
-                                str = str == "" ? str + "Password=" + AAA.Split('=')[1].ToString() :
-                                    str + ";Password=" + AAA.Split('=')[1].ToString();
+                                str = str == "" ? str + "Password=" + AAA.Substring(AAA.IndexOf('=') + 1) :
+                                    str + ";Password=" + AAA.Substring(AAA.IndexOf('=') + 1);
                                 break;
                         }
                     }
@@ -865,7 +865,6 @@ public class ProjSettings
             return retstr;
         }
         DBParams param;
-        // The DB object is created here but never disposed by this method.
         DB db = DB.CreateDB(GetOdbcConnSettings(ProjSettings.DsnKinds.ProjSystem));
         string sSql = "";
 
@@ -880,6 +879,7 @@ public class ProjSettings
         param.Add(new DBParam("@WD_CODE", sValue));
 
         retstr = db.QueryFld<String>(sSql, param.ToArray(), "");
+        db.Dispose();
 
         return retstr;
     }
@@ -909,6 +909,7 @@ public class ProjSettings
         param.Add(new DBParam("@WD_TYPE", sType));
 
         db.GetDataTable(ref ret_DT, sSql, param.ToArray());
+        db.Dispose();
         return ret_DT;
     }
 
@@ -922,7 +923,7 @@ public class ProjSettings
     /// </summary>
     static public string ResoveURL(String sUrl, System.Web.UI.Page page)
     {
-        if (sUrl != "" && sUrl.Length > 4)
+        if (!string.IsNullOrEmpty(sUrl) && sUrl.Length > 4)
         {
             if (sUrl.Substring(0, 4).Contains("http"))
             {
@@ -949,7 +950,7 @@ public class ProjSettings
     /// </summary>
     static public string ResoveURL(String sUrl)
     {
-        if (sUrl != "" && sUrl.Length > 4)
+        if (!string.IsNullOrEmpty(sUrl) && sUrl.Length > 4)
         {
             if (sUrl.Substring(0, 4).Contains("http"))
             {
@@ -1085,6 +1086,7 @@ public class ProjSettings
                 param.Add(new DBParam("@EL_UPDDATE", DateTime.Parse(System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"))));
                 param.Add(new DBParam("@EL_UPDUSER", "admin"));
                 db.ExecuteSQL(sInsSql, param.ToArray(), true);
+                db.Dispose();
             }
         }
     }
