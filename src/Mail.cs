@@ -110,6 +110,8 @@ public class Mail : IDisposable
             }
             objSmtp.Credentials = new NetworkCredential(ProjSettings.GetAppSetting("Web_SmtpUser", ""), ProjSettings.GetAppSetting("Web_SmtpPwd", ""));
             objSmtp.Send(objMail);
+            objSmtp.Dispose();
+            objMail.Dispose();
             // Callers compare against this exact text to detect success; any other value is an
             // error message.
             sReturn = "發送成功"; 
@@ -193,6 +195,8 @@ public class Mail : IDisposable
             }
             objSmtp.Credentials = new NetworkCredential(ProjSettings.GetAppSetting("Web_SmtpUser", ""), ProjSettings.GetAppSetting("Web_SmtpPwd", ""));
             objSmtp.Send(objMail);
+            objSmtp.Dispose();
+            objMail.Dispose();
             sReturn = "發送成功";
         }
         catch (Exception objErr)
@@ -275,6 +279,10 @@ public class FileManager
                         lstOldFileCount.Add(REObj.Matches("'" + sOldFileNames.Replace(",", "','") + "'").Count);
                     }
                 }
+            }
+            else if (oDB.Exception != null)
+            {
+                throw new System.Exception(oDB.Exception.Message);
             }
             // 更新fileusing資料表
             oDB = DB.CreateDB(ProjSettings.GetOdbcConnSettings(ProjSettings.DsnKinds.ProjSystem));
@@ -481,15 +489,14 @@ public class FileManager
         {
             try
             {
-                m_bitmap = new System.Drawing.Bitmap(image, iWidth, iHeight);
-                m_bitmap.Save(imgStream, System.Drawing.Imaging.ImageFormat.Jpeg);
+                using (System.Drawing.Bitmap m_resized = new System.Drawing.Bitmap(image, iWidth, iHeight))
+                    m_resized.Save(imgStream, System.Drawing.Imaging.ImageFormat.Jpeg);
             }
             catch
             {
                 //當以bitmap的方式存取有問題時，以轉換的方式再做一次(http://support.microsoft.com/kb/319062/zh-cn)
                 try
                 {
-                    m_bitmap = new System.Drawing.Bitmap(iWidth, iHeight);
                     graphic.DrawImage(image, 0, 0, iWidth, iHeight);
                     m_bitmap.Save(imgStream, System.Drawing.Imaging.ImageFormat.Jpeg);
                 }
@@ -550,15 +557,14 @@ public class FileManager
         {
             try
             {
-                m_bitmap = new System.Drawing.Bitmap(image, iWidth, iHeight);
-                m_bitmap.Save(imgStream, m_ICI, m_Parameters);
+                using (System.Drawing.Bitmap m_resized = new System.Drawing.Bitmap(image, iWidth, iHeight))
+                    m_resized.Save(imgStream, m_ICI, m_Parameters);
             }
             catch
             {
                 //當以bitmap的方式存取有問題時，以轉換的方式再做一次(http://support.microsoft.com/kb/319062/zh-cn)
                 try
                 {
-                    m_bitmap = new System.Drawing.Bitmap(iWidth, iHeight);
                     graphic.DrawImage(image, 0, 0, iWidth, iHeight);
                     m_bitmap.Save(imgStream, m_ICI, m_Parameters);
                 }
@@ -635,7 +641,7 @@ public class FileManager
                         // Saved in the source's own format, so a PNG stays PNG and a JPEG stays
                         // JPEG.
                         newImage.Save(msNew, oldimg.RawFormat);
-                        return msNew.GetBuffer();
+                        return msNew.ToArray();
                     }
                 }
             }
