@@ -1016,7 +1016,7 @@ public abstract class ProjBasePage : System.Web.UI.Page
 
                 }
             }
-            sheet.SetColumnWidth(i, (wid + 6) * 276);
+            sheet.SetColumnWidth(i, Math.Min((wid + 6) * 276, 255 * 256));
         }
         sheet.DefaultRowHeight = 300;
         workbook.Write(ms);
@@ -1111,7 +1111,7 @@ public abstract class ProjBasePage : System.Web.UI.Page
                         wid = System.Text.Encoding.Default.GetBytes(SourceTable.Rows[j][i].ToString()).Length;
                     }
                 }
-                sheet.SetColumnWidth(i, (wid + 6) * 276);
+                sheet.SetColumnWidth(i, Math.Min((wid + 6) * 276, 255 * 256));
             }
 
             sheet.DefaultRowHeight = 300;
@@ -1167,13 +1167,15 @@ public abstract class ProjBasePage : System.Web.UI.Page
             table.Columns.Add(column);
         }
 
-        for (int i = (sheet.FirstRowNum + 1); i < sheet.LastRowNum + 1; i++)
+        for (int i = (HeaderRowIndex + 1); i < sheet.LastRowNum + 1; i++)
         {
             HSSFRow row = (HSSFRow)sheet.GetRow(i);
             DataRow dataRow = table.NewRow();
 
-            for (int j = row.FirstCellNum; j < cellCount; j++)
-                dataRow[j] = row.GetCell(j).ToString();
+            if (row != null)
+                for (int j = row.FirstCellNum; j < cellCount; j++)
+                    if (row.GetCell(j) != null)
+                        dataRow[j] = row.GetCell(j).ToString();
             table.Rows.Add(dataRow);
         }
 
@@ -1208,7 +1210,7 @@ public abstract class ProjBasePage : System.Web.UI.Page
             table.Columns.Add(column);
         }
 
-        for (int i = (sheet.FirstRowNum + 1); i < sheet.LastRowNum + 1; i++)
+        for (int i = (HeaderRowIndex + 1); i < sheet.LastRowNum + 1; i++)
         {
             HSSFRow row = (HSSFRow)sheet.GetRow(i);
             DataRow dataRow = table.NewRow();
@@ -1654,7 +1656,7 @@ public abstract class ProjBasePage : System.Web.UI.Page
         }
         catch
         {
-            return null;
+            throw;
         }
     }
 
