@@ -91,6 +91,7 @@ public class Main
             objPS = new StreamWriter(objPostRequest.GetRequestStream());
             objPS.Write(sData);
             objPS.Flush();
+            objPS.Close();
 
             //送資料到遠端網頁
             objLoginResponse = (HttpWebResponse)objPostRequest.GetResponse();
@@ -103,6 +104,7 @@ public class Main
         }
         catch (Exception ex)
         {
+            if (ex is WebException && ((WebException)ex).Response != null) ((WebException)ex).Response.Close();
             sRead = ex.Message;
             sException = ex.Message;
             bRequestFailed = true;
@@ -176,7 +178,7 @@ public class Main
         // of the whole value, so the token only works as the last thing in the value and N must be
         // a single digit. The replacement is the last N characters of a 10-character ID: N=4 takes
         // characters 6 to 9.
-        if (sValue.Contains(@"@userRocIdLast"))
+        if (sValue.Contains(@"@userRocIdLast") && UserInfo.GetRocId(UserInfo.GetCurrent().UserId) != "")
         {
             int iLast = Convert.ToInt16(sValue.Substring(sValue.Length - 2, 1));
             sValue = sValue.Replace(@"@userRocIdLast" + iLast.ToString() + "@", UserInfo.GetRocId(UserInfo.GetCurrent().UserId).Substring(10 - iLast, iLast));
@@ -222,7 +224,7 @@ public class Main
 
     /// <summary>
     /// Fetches the page with GET and returns the value="..." text from the first line that contains
-    /// the marker for sType, ignoring case. Returns an empty string when no line matches or sType
+    /// the marker for sType, ignoring case, and a value attribute. Returns an empty string when no line matches or sType
     /// is unknown. This request uses its own cookie container, separate from the one the POST uses.
     /// </summary>
     private string GetPageInfo(string sType, string sUrl)
@@ -246,7 +248,7 @@ public class Main
             case "viewstate":
                 foreach (string s in strResponse.Split('\r', '\n'))
                 {
-                    if (s.ToUpper().Contains("VIEWSTATE"))
+                    if (s.ToUpper().Contains("VIEWSTATE") && s.Contains("value=\""))
                     {
                         // The value is read as the text between value=" and the next double quote
                         // on the same line, so the hidden field must sit on one line.
@@ -260,7 +262,7 @@ public class Main
             case "eventvalidation":
                 foreach (string s in strResponse.Split('\r', '\n'))
                 {
-                    if (s.ToUpper().Contains("EVENTVALIDATION"))
+                    if (s.ToUpper().Contains("EVENTVALIDATION") && s.Contains("value=\""))
                     {
                         iStart = s.IndexOf("value=\"") + "value=\"".Length;
                         iEnd = s.IndexOf(@"""", iStart);
