@@ -588,7 +588,7 @@ public abstract class ProjMasterPage : System.Web.UI.MasterPage
 
     /// <summary>
     /// Returns the current URL with any txtid or txtpwd query parameters removed. The first
-    /// parameter carries the leading "?", so it is removed as found. Later ones are removed
+    /// parameter carries the leading "?", so it is replaced by a bare "?". Later ones are removed
     /// together with their leading "&amp;".
     /// </summary>
     protected string RedirectPageUrl()
@@ -601,7 +601,7 @@ public abstract class ProjMasterPage : System.Web.UI.MasterPage
             {
                 if (s.Contains("?txtid") || s.Contains("?txtpwd"))
                 {
-                    _url = _url.Replace(s, "").Replace(s, "");
+                    _url = _url.Replace(s, "?");
                 }
                 else if (s.Contains("txtid") || s.Contains("txtpwd"))
                 {
