@@ -133,6 +133,27 @@ public class CalcTests
         Assert.Equal(2, second.Rows.Count);
         Assert.Equal("7", second.Rows[0][1]);
 
+        // A cell over 255 characters still exports; a header below a title row, a missing row and
+        // an empty cell read back.
+        DataTable wide = Table("W");
+        wide.Rows[0][0] = new string('x', 300);
+        Assert.Equal(300, ProjBasePage.RenderDataTableFromExcel(ProjBasePage.RenderDataTableToExcel(wide), "W", 0).Rows[0][0].ToString().Length);
+        var titled = new NPOI.HSSF.UserModel.HSSFWorkbook();
+        var sheet = titled.CreateSheet("T");
+        sheet.CreateRow(0).CreateCell(0).SetCellValue("標題");
+        var header = sheet.CreateRow(1);
+        foreach (int c in new[] { 0, 1, 2 }) header.CreateCell(c).SetCellValue("H" + c);
+        var data = sheet.CreateRow(3);
+        data.CreateCell(0).SetCellValue("a");
+        data.CreateCell(2).SetCellValue("c");
+        MemoryStream xlsT = new MemoryStream();
+        titled.Write(xlsT);
+        DataTable t = ProjBasePage.RenderDataTableFromExcel(new MemoryStream(xlsT.ToArray()), "T", 1);
+        Assert.Equal("H0", t.Columns[0].ColumnName);
+        Assert.Equal(2, t.Rows.Count);
+        Assert.Equal(new object[] { "a", System.DBNull.Value, "c" }, t.Rows[1].ItemArray);
+        Assert.Equal(2, ProjBasePage.RenderDataTableFromExcel(new MemoryStream(xlsT.ToArray()), 0, 1).Rows.Count);
+
         string file = Path.Combine(Path.GetTempPath(), "L12-" + System.Guid.NewGuid() + ".xls");
         ProjBasePage.RenderDataTableToExcel(Table("F"), file);
         Assert.Equal(2, ProjBasePage.RenderDataTableFromExcel(File.OpenRead(file), 0, 0).Rows.Count);

@@ -175,6 +175,12 @@ public class CallTests
         Site.Sql("insert into TST_DOC values ('x')");
         Assert.Equal("Input string was not in a correct format.", s.Call("fileusage&table=TST_DOC&column=DOC_FILES").Trim());
         Assert.Equal("9003:2:ProjSystem,9005:1:ProjSystem", Site.Scalar(usage));
+        // A table that can't be read is an error too, and the usage stays.
+        Site.Sql("alter table TST_DOC rename to TST_GONE");
+        Assert.Contains("tst_doc", s.Call("fileusage&table=TST_DOC&column=DOC_FILES"));
+        Site.Sql("alter table TST_GONE rename to TST_DOC");
+        Assert.Equal("9003:2:ProjSystem,9005:1:ProjSystem", Site.Scalar(usage));
+        Assert.Equal("YYN", Site.Scalar(flags));
 
         Site.Sql("update TST_DOC set DOC_FILES=null");
         Assert.Equal("success", s.Call("fileusage&table=TST_DOC&column=DOC_FILES").Trim());
@@ -380,11 +386,23 @@ public class CallTests
         Site s = new Site();
         Assert.Equal(new[] { "|||||False" }, s.Lines("user").Take(1));
         // With an attach ID the shown user is the attached one.
-        Assert.Equal("manager|att1", s.Call("login&id=demo").Trim());
+        Assert.Equal("manager|att1|admin,staff", s.Call("login&id=demo").Trim());
         Assert.Equal("admin,staff", Site.Scalar("select string_agg(UA_SYSTYPE, ',' order by UA_SYSTYPE) from SYS_USERATTACH where UA_ID='demo'"));
         Assert.Equal(new[] { "demo|示範使用者|manager|att1|使用者att1|True", "demo@example.com", "", "att1", "A123456789", "g2" },
             s.Lines("user&id=demo&attr=UPF_EMAIL1&dept=NONE&kind=admin"));
         Assert.Equal("", s.Lines("user&id=nobody&attr=UB_NAME")[1]);
+        // An ID with no account signs no one in.
+        Site other = new Site();
+        Assert.Equal("||", other.Call("login&id=nobody").Trim());
+        Assert.Equal("|||||False", other.Lines("user")[0]);
+        // With no stored type, every type from grants and attach rows is kept, each with its group.
+        Site.Sql("insert into SYS_USERBASE (UB_USERID, UB_NAME, UB_SYSTYPE, UB_GROUP) values ('Z67890', 'n', '', '')");
+        Site.Sql("insert into SYS_PGMGRP (PG_SYSTYPE, PG_PGMID, PG_GRPID) values ('admin', 'MAIN01', 'Z67890'), ('staff', 'MAIN01', 'Z67890')");
+        Site.Sql("insert into SYS_USERATTACH values ('teach', 'Z67890', 'att1')");
+        string[] login = other.Call("login&id=Z67890").Trim().Split('|');
+        Site.Sql("delete from SYS_PGMGRP where PG_GRPID='Z67890'");
+        Assert.Equal(new[] { "admin", "staff", "teach" }, login[2].Split(',').OrderBy(t => t));
+        Assert.Equal("", login[0]);
 
         Assert.Equal(new[] { "Z678901", "Z678901" }, s.Lines("newid&rocid=Z223456789&p_@UB_NAME=" + Site.E("新人") + "&p_@UPF_BIRTH=0800101"));
         Assert.Equal("新人|staff|0|0800101|demo", Site.Scalar("select UB_NAME || '|' || UB_SYSTYPE || '|' || UPF_GENDER || '|' || UPF_BIRTH || '|' || UB_UPDUSER from SYS_USERBASE join SYS_USERPROFILE on UPF_USERID=UB_USERID where UB_USERID='Z678901'"));
@@ -436,6 +454,7 @@ public class CallTests
         Site.Sql("delete from SYS_COUNTUSER where CU_USERID in ('u18','u19')");
         Site.Sql("insert into SYS_LOG values ('admin','u18','P1',localtimestamp - interval '30 minutes',null,'1.2.3.4'), " +
             "('admin','u18','P2',localtimestamp - interval '50 minutes',localtimestamp - interval '40 minutes','1.2.3.4'), " +
+            "('admin','u18','P3',localtimestamp - interval '45 minutes',null,'1.2.3.4'), " +
             "('admin','u19','P1',localtimestamp - interval '5 minutes',null,'1.2.3.4')");
         string today = DateTime.Now.ToString("yyyyMMdd"), ym = DateTime.Now.ToString("yyyyMM");
         Site.Sql("delete from SYS_COUNTPAGE where CP_PAGENO in ('P1','P2')");
@@ -443,8 +462,8 @@ public class CallTests
         Site s = new Site();
 
         s.Call("writelog");
-        // u18 timed out (20 minutes): closed at start + 20, counted, and its log rows removed.
-        Assert.Equal("1|2|40", Site.Scalar("select CU_VISIT || '|' || CU_PAGE || '|' || CU_VISITTIME from SYS_COUNTUSER where CU_USERID='u18'"));
+        // u18 timed out twice (20 minutes): closed at start + 20, counted once, and its log rows removed.
+        Assert.Equal("1|3|40", Site.Scalar("select CU_VISIT || '|' || CU_PAGE || '|' || CU_VISITTIME from SYS_COUNTUSER where CU_USERID='u18'"));
         Assert.Equal("0", Site.Scalar("select count(*) from SYS_LOG where LOG_USERID='u18'"));
         Assert.Equal("1", Site.Scalar("select count(*) from SYS_LOG where LOG_USERID='u19'"));
         Assert.Equal((int.Parse(before) + 1).ToString(), Site.Scalar("select COUNT_TODAYTOTAL from SYS_COUNT where COUNT_DATE=?", today));
