@@ -104,7 +104,7 @@ public class Main
         }
         catch (Exception ex)
         {
-            if (ex is WebException && ((WebException)ex).Response != null) ((WebException)ex).Response.Close();
+            if (ex is WebException wex && wex.Response != null) wex.Response.Close();
             sRead = ex.Message;
             sException = ex.Message;
             bRequestFailed = true;
@@ -224,8 +224,9 @@ public class Main
 
     /// <summary>
     /// Fetches the page with GET and returns the value="..." text from the first line that contains
-    /// the marker for sType, ignoring case, and a value attribute. Returns an empty string when no line matches or sType
-    /// is unknown. This request uses its own cookie container, separate from the one the POST uses.
+    /// the marker for sType, ignoring case, and a value attribute. Returns an empty string when no
+    /// line matches or sType is unknown. This request uses its own cookie container, separate from
+    /// the one the POST uses.
     /// </summary>
     private string GetPageInfo(string sType, string sUrl)
     {

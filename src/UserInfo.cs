@@ -153,7 +153,7 @@ public class UserInfo
                 drR2["UserId"] = drLogin["USERID"].ToString().Trim();
                 drR2["UserName"] = drLogin["NAME"].ToString().Trim();
                 drR2["DeptCode"] = drLogin["DEPT"].ToString().Trim();
-                drR2["DeptName"] = GetDeptName(drLogin["DEPT"].ToString().Trim());
+                drR2["DeptName"] = drR2["login_DeptName"];
                 UserInfo UserInfo = new UserInfo(drR2);
 
                 return UserInfo.GetCurrent();
