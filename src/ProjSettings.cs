@@ -62,7 +62,6 @@ public class ProjSettings
                 {
                     foreach (DataRow row in DT.Rows)
                     {
-                        row["CONN_DSNNAME"].ToString().Trim();
                         str = row["CONN_DSN"].ToString().Trim();
 
                         // A full CONN_DSN string wins; the separate server, database, uid and pwd
@@ -112,7 +111,7 @@ public class ProjSettings
     {
         ConnectionStringSettings OdbcConnString;
         string str = "";
-        if (HttpContext.Current.Cache[kind.ToString() + "ODBC"] == null)
+        if (HttpContext.Current.Cache[kind + "ODBC"] == null)
         {
             using (DB db = DB.CreateDB(ProjSettings.SystemID))
             {
@@ -126,13 +125,12 @@ public class ProjSettings
                 sSql += " where CONN_DSNNAME=?";
 
                 DBParams param = new DBParams();
-                param.Add(new DBParam("@CONN_DSNNAME", kind.ToString()));
+                param.Add(new DBParam("@CONN_DSNNAME", kind));
 
                 if (db.Query(ref DT, sSql, param.ToArray()))
                 {
                     foreach (DataRow row in DT.Rows)
                     {
-                        row["CONN_DSNNAME"].ToString().Trim();
                         str = row["CONN_DSN"].ToString().Trim();
 
                         if (string.IsNullOrEmpty(str))
@@ -151,19 +149,19 @@ public class ProjSettings
                 OdbcConnString.ConnectionString = str;
                 OdbcConnString.ProviderName = "System.Data.Odbc";
 
-                if (ProjSettings.SystemID.Contains(kind.ToString()))
+                if (ProjSettings.SystemID.Contains(kind))
                 {
                     OdbcConnString.ConnectionString = db.ConnectionString;
                     OdbcConnString.ProviderName = db.ProviderName;
                 }
 
-                HttpContext.Current.Cache.Insert(kind.ToString() + "ODBC", OdbcConnString, null,
+                HttpContext.Current.Cache.Insert(kind + "ODBC", OdbcConnString, null,
                     System.Web.Caching.Cache.NoAbsoluteExpiration, TimeSpan.FromMinutes(1));
             }
         }
         else
         {
-            OdbcConnString = (ConnectionStringSettings)HttpContext.Current.Cache[kind.ToString() + "ODBC"];
+            OdbcConnString = (ConnectionStringSettings)HttpContext.Current.Cache[kind + "ODBC"];
         }
 
         return OdbcConnString;
@@ -194,7 +192,6 @@ public class ProjSettings
                 {
                     foreach (DataRow row in DT.Rows)
                     {
-                        row["CONN_DSNNAME"].ToString().Trim();
                         str = row["CONN_DSN"].ToString().Trim();
 
                         if (string.IsNullOrEmpty(str))
@@ -222,28 +219,28 @@ public class ProjSettings
                 if (ProjSettings.SystemID.Contains(kind.ToString()))
                 {
                     str = "";
-                    foreach (string AAA in db.ConnectionString.Split(';'))
+                    foreach (string sEntry in db.ConnectionString.Split(';'))
                     {
-                        string Itm = AAA.Split('=')[0].ToString().Trim();
-                        switch (Itm)
+                        string sKey = sEntry.Split('=')[0].Trim();
+                        switch (sKey)
                         {
                             case "Server":
                                 // Split('=')[1] keeps only the text up to the next '=', so a value
                                 // that contains '=' is cut short.
-                                str = str == "" ? str + "Data Source=" + AAA.Split('=')[1].ToString() :
-                                str + ";Data Source=" + AAA.Split('=')[1].ToString();
+                                str = str == "" ? str + "Data Source=" + sEntry.Split('=')[1] :
+                                str + ";Data Source=" + sEntry.Split('=')[1];
                                 break;
                             case "Database":
-                                str = str == "" ? str + "Initial Catalog=" + AAA.Split('=')[1].ToString() :
-                                    str + ";Initial Catalog=" + AAA.Split('=')[1].ToString();
+                                str = str == "" ? str + "Initial Catalog=" + sEntry.Split('=')[1] :
+                                    str + ";Initial Catalog=" + sEntry.Split('=')[1];
                                 break;
                             case "Uid":
-                                str = str == "" ? str + "User ID=" + AAA.Split('=')[1].ToString() :
-                                    str + ";User ID=" + AAA.Split('=')[1].ToString();
+                                str = str == "" ? str + "User ID=" + sEntry.Split('=')[1] :
+                                    str + ";User ID=" + sEntry.Split('=')[1];
                                 break;
                             case "Pwd":
-                                str = str == "" ? str + "Password=" + AAA.Substring(AAA.IndexOf('=') + 1) :
-                                    str + ";Password=" + AAA.Substring(AAA.IndexOf('=') + 1);
+                                str = str == "" ? str + "Password=" + sEntry.Substring(sEntry.IndexOf('=') + 1) :
+                                    str + ";Password=" + sEntry.Substring(sEntry.IndexOf('=') + 1);
                                 break;
                         }
                     }
@@ -268,7 +265,7 @@ public class ProjSettings
     {
         ConnectionStringSettings SqlClientConnString;
         string str = "";
-        if (HttpContext.Current.Cache[kind.ToString() + "SqlClient"] == null)
+        if (HttpContext.Current.Cache[kind + "SqlClient"] == null)
         {
             using (DB db = DB.CreateDB(ProjSettings.SystemID))
             {
@@ -282,13 +279,12 @@ public class ProjSettings
                 sSql += " where CONN_DSNNAME=?";
 
                 DBParams param = new DBParams();
-                param.Add(new DBParam("@CONN_DSNNAME", kind.ToString()));
+                param.Add(new DBParam("@CONN_DSNNAME", kind));
 
                 if (db.Query(ref DT, sSql, param.ToArray()))
                 {
                     foreach (DataRow row in DT.Rows)
                     {
-                        row["CONN_DSNNAME"].ToString().Trim();
                         str = row["CONN_DSN"].ToString().Trim();
 
                         if (string.IsNullOrEmpty(str))
@@ -307,29 +303,29 @@ public class ProjSettings
                 SqlClientConnString.ConnectionString = str;
                 SqlClientConnString.ProviderName = "System.Data.SqlClient";
 
-                if (ProjSettings.SystemID.Contains(kind.ToString()))
+                if (ProjSettings.SystemID.Contains(kind))
                 {
                     str = "";
-                    foreach (string AAA in db.ConnectionString.Split(';'))
+                    foreach (string sEntry in db.ConnectionString.Split(';'))
                     {
-                        string Itm = AAA.Split('=')[0].ToString().Trim();
-                        switch (Itm)
+                        string sKey = sEntry.Split('=')[0].Trim();
+                        switch (sKey)
                         {
                             case "Server":
-                                str = str == "" ? str + "Data Source=" + AAA.Split('=')[1].ToString() :
-                                str + ";Data Source=" + AAA.Split('=')[1].ToString();
+                                str = str == "" ? str + "Data Source=" + sEntry.Split('=')[1] :
+                                str + ";Data Source=" + sEntry.Split('=')[1];
                                 break;
                             case "Database":
-                                str = str == "" ? str + "Initial Catalog=" + AAA.Split('=')[1].ToString() :
-                                    str + ";Initial Catalog=" + AAA.Split('=')[1].ToString();
+                                str = str == "" ? str + "Initial Catalog=" + sEntry.Split('=')[1] :
+                                    str + ";Initial Catalog=" + sEntry.Split('=')[1];
                                 break;
                             case "Uid":
-                                str = str == "" ? str + "User ID=" + AAA.Split('=')[1].ToString() :
-                                    str + ";User ID=" + AAA.Split('=')[1].ToString();
+                                str = str == "" ? str + "User ID=" + sEntry.Split('=')[1] :
+                                    str + ";User ID=" + sEntry.Split('=')[1];
                                 break;
                             case "Pwd":
-                                str = str == "" ? str + "Password=" + AAA.Substring(AAA.IndexOf('=') + 1) :
-                                    str + ";Password=" + AAA.Substring(AAA.IndexOf('=') + 1);
+                                str = str == "" ? str + "Password=" + sEntry.Substring(sEntry.IndexOf('=') + 1) :
+                                    str + ";Password=" + sEntry.Substring(sEntry.IndexOf('=') + 1);
                                 break;
                         }
                     }
@@ -337,13 +333,13 @@ public class ProjSettings
                     SqlClientConnString.ProviderName = "System.Data.SqlClient";
                 }
                 
-                HttpContext.Current.Cache.Insert(kind.ToString() + "SqlClient", SqlClientConnString, null,
+                HttpContext.Current.Cache.Insert(kind + "SqlClient", SqlClientConnString, null,
                     System.Web.Caching.Cache.NoAbsoluteExpiration, TimeSpan.FromMinutes(1));
             }
         }
         else
         {
-            SqlClientConnString = (ConnectionStringSettings)HttpContext.Current.Cache[kind.ToString() + "SqlClient"];
+            SqlClientConnString = (ConnectionStringSettings)HttpContext.Current.Cache[kind + "SqlClient"];
         }
 
         return SqlClientConnString;
@@ -376,8 +372,7 @@ public class ProjSettings
                 {
                     foreach (DataRow row in DT.Rows)
                     {
-                        row["CONN_DSNNAME"].ToString().Trim();
-                        str = row["CONN_DSN"].ToString().Trim().Replace("~", sPath); ;
+                        str = row["CONN_DSN"].ToString().Trim().Replace("~", sPath);
                         provider = row["CONN_PROVIDER"].ToString().Trim();
 
                         if (string.IsNullOrEmpty(str))
@@ -420,7 +415,7 @@ public class ProjSettings
         ConnectionStringSettings OdbcConnString;
         string str = "";
         string provider = "";
-        if (HttpContext.Current.Cache[kind.ToString() + "Other"] == null)
+        if (HttpContext.Current.Cache[kind + "Other"] == null)
         {
             using (DB db = DB.CreateDB(ProjSettings.SystemID))
             {
@@ -434,14 +429,13 @@ public class ProjSettings
                 sSql += " where CONN_DSNNAME=?";
 
                 DBParams param = new DBParams();
-                param.Add(new DBParam("@CONN_DSNNAME", kind.ToString()));
+                param.Add(new DBParam("@CONN_DSNNAME", kind));
 
                 if (db.Query(ref DT, sSql, param.ToArray()))
                 {
                     foreach (DataRow row in DT.Rows)
                     {
-                        row["CONN_DSNNAME"].ToString().Trim();
-                        str = row["CONN_DSN"].ToString().Trim().Replace("~", sPath); ;
+                        str = row["CONN_DSN"].ToString().Trim().Replace("~", sPath);
                         provider = row["CONN_PROVIDER"].ToString().Trim();
 
                         if (string.IsNullOrEmpty(str))
@@ -459,18 +453,18 @@ public class ProjSettings
                 OdbcConnString.ConnectionString = str;
                 OdbcConnString.ProviderName = provider;
 
-                if (ProjSettings.SystemID.Contains(kind.ToString()))
+                if (ProjSettings.SystemID.Contains(kind))
                 {
                     OdbcConnString.ConnectionString = db.ConnectionString;
                 }
 
-                HttpContext.Current.Cache.Insert(kind.ToString() + "Other", OdbcConnString, null,
+                HttpContext.Current.Cache.Insert(kind + "Other", OdbcConnString, null,
                     System.Web.Caching.Cache.NoAbsoluteExpiration, TimeSpan.FromMinutes(1));
             }
         }
         else
         {
-            OdbcConnString = (ConnectionStringSettings)HttpContext.Current.Cache[kind.ToString() + "Other"];
+            OdbcConnString = (ConnectionStringSettings)HttpContext.Current.Cache[kind + "Other"];
         }
 
         return OdbcConnString;
@@ -539,8 +533,8 @@ public class ProjSettings
             // "/Proj_admin" gives "admin", and "/Proj" gives "" and then the "admin" default.
             // Replace removes every occurrence, so a kind that repeats the project name is also
             // stripped.
-            String a = HttpRuntime.AppDomainAppVirtualPath.Substring(1).ToLower().Replace(SystemProjectName.ToLower(), "").Replace("_", "");
-            return a == "" ? "admin" : a;
+            string sKind = HttpRuntime.AppDomainAppVirtualPath.Substring(1).ToLower().Replace(SystemProjectName.ToLower(), "").Replace("_", "");
+            return sKind == "" ? "admin" : sKind;
         }
     }
 
@@ -934,7 +928,7 @@ public class ProjSettings
                 string rst = "";
                 for (int i = 0; i < 4; i++)
                 {
-                    rst += page.Request.Url.AbsoluteUri.Split('/')[i].ToString() + "/";
+                    rst += page.Request.Url.AbsoluteUri.Split('/')[i] + "/";
                 }
                 return rst + sUrl;
             }
@@ -961,7 +955,7 @@ public class ProjSettings
                 string rst = "";
                 for (int i = 0; i < 4; i++)
                 {
-                    rst += System.Web.HttpContext.Current.Request.Url.AbsoluteUri.Split('/')[i].ToString() + "/";
+                    rst += System.Web.HttpContext.Current.Request.Url.AbsoluteUri.Split('/')[i] + "/";
                 }
                 return rst + sUrl;
             }
@@ -989,7 +983,7 @@ public class ProjSettings
     {
         StringBuilder stb = new StringBuilder();
         stb.Append("{");
-        stb.Append("\"type\": \"" + kind.ToString() + "\",");
+        stb.Append("\"type\": \"" + kind + "\",");
         stb.Append("\"key\": \"" + key + "\",");
         stb.Append("\"msg\": \"" + msg + "\"");
         stb.Append("}");
