@@ -436,7 +436,7 @@ public abstract class ProjBasePage : System.Web.UI.Page
 
     private string GetCurrentLang()
     {
-        string sDefault = System.Threading.Thread.CurrentThread.CurrentUICulture.Name.ToString();
+        string sDefault = System.Threading.Thread.CurrentThread.CurrentUICulture.Name;
         if (Request.Cookies["lang"] == null)
             return sDefault;
         string sLang = Request.Cookies["lang"].Value;
@@ -868,12 +868,12 @@ public abstract class ProjBasePage : System.Web.UI.Page
     }
     public void ShowBlockUI()
     {
-        string script = string.Format("showBlockUI()");
+        string script = "showBlockUI()";
         this.RegisterDocReadyScript("showBlock", script);
     }
     public void CloseBlockUI()
     {
-        string script = string.Format("closeBlockUI()");
+        string script = "closeBlockUI()";
         this.RegisterDocReadyScript("closeBlock", script);
     }
     public void ShowSessionSize()
@@ -957,16 +957,16 @@ public abstract class ProjBasePage : System.Web.UI.Page
         sheetFont.FontHeightInPoints = 12;
 
 
-        HSSFCellStyle cellStyle1 = (HSSFCellStyle)workbook.CreateCellStyle();
-        cellStyle1.SetFont(sheetFont);
-        cellStyle1.WrapText = true;
+        HSSFCellStyle dataCellStyle = (HSSFCellStyle)workbook.CreateCellStyle();
+        dataCellStyle.SetFont(sheetFont);
+        dataCellStyle.WrapText = true;
 
 
-        HSSFCellStyle cellstyle = (HSSFCellStyle)workbook.CreateCellStyle();
-        cellstyle.SetFont(sheetFont);
-        cellstyle.WrapText = true;
-        cellstyle.Alignment = NPOI.SS.UserModel.HorizontalAlignment.CenterSelection;
-        cellstyle.FillForegroundColor = HSSFColor.LightOrange.Index;
+        HSSFCellStyle headerCellStyle = (HSSFCellStyle)workbook.CreateCellStyle();
+        headerCellStyle.SetFont(sheetFont);
+        headerCellStyle.WrapText = true;
+        headerCellStyle.Alignment = NPOI.SS.UserModel.HorizontalAlignment.CenterSelection;
+        headerCellStyle.FillForegroundColor = HSSFColor.LightOrange.Index;
 
 
 
@@ -978,7 +978,7 @@ public abstract class ProjBasePage : System.Web.UI.Page
             headerRow.CreateCell(column.Ordinal).SetCellValue(column.ColumnName);
 
 
-            headerRow.GetCell(column.Ordinal).CellStyle = cellstyle;
+            headerRow.GetCell(column.Ordinal).CellStyle = headerCellStyle;
         }
 
 
@@ -991,7 +991,7 @@ public abstract class ProjBasePage : System.Web.UI.Page
                 if (row[column].GetType().Name == "Byte")
                 {
                     dataRow.CreateCell(column.Ordinal).SetCellValue(Convert.ToDouble(row[column].ToString()));
-                    dataRow.GetCell(column.Ordinal).CellStyle = cellStyle1;
+                    dataRow.GetCell(column.Ordinal).CellStyle = dataCellStyle;
                     dataRow.GetCell(column.Ordinal).SetCellType(NPOI.SS.UserModel.CellType.Numeric);
                 }
                 else
@@ -999,7 +999,7 @@ public abstract class ProjBasePage : System.Web.UI.Page
                     dataRow.CreateCell(column.Ordinal).SetCellValue(row[column].ToString()
                         .Replace("<br/>", "\r\n").Replace("<br>", "\r\n").Replace("<BR/>", "\r\n").Replace("<BR>", "\r\n").Replace("&nbsp;", " "));
 
-                    dataRow.GetCell(column.Ordinal).CellStyle = cellStyle1;
+                    dataRow.GetCell(column.Ordinal).CellStyle = dataCellStyle;
                 }
             }
             iRow++;
@@ -1052,16 +1052,16 @@ public abstract class ProjBasePage : System.Web.UI.Page
             sheetFont.FontHeightInPoints = 12;
 
 
-            HSSFCellStyle cellStyle1 = (HSSFCellStyle)workbook.CreateCellStyle();
-            cellStyle1.SetFont(sheetFont);
-            cellStyle1.WrapText = true;
+            HSSFCellStyle dataCellStyle = (HSSFCellStyle)workbook.CreateCellStyle();
+            dataCellStyle.SetFont(sheetFont);
+            dataCellStyle.WrapText = true;
 
 
-            HSSFCellStyle cellstyle = (HSSFCellStyle)workbook.CreateCellStyle();
-            cellstyle.SetFont(sheetFont);
-            cellstyle.WrapText = true;
-            cellstyle.Alignment = NPOI.SS.UserModel.HorizontalAlignment.CenterSelection;
-            cellstyle.FillForegroundColor = HSSFColor.LightOrange.Index;
+            HSSFCellStyle headerCellStyle = (HSSFCellStyle)workbook.CreateCellStyle();
+            headerCellStyle.SetFont(sheetFont);
+            headerCellStyle.WrapText = true;
+            headerCellStyle.Alignment = NPOI.SS.UserModel.HorizontalAlignment.CenterSelection;
+            headerCellStyle.FillForegroundColor = HSSFColor.LightOrange.Index;
 
 
 
@@ -1073,7 +1073,7 @@ public abstract class ProjBasePage : System.Web.UI.Page
                 headerRow.CreateCell(column.Ordinal).SetCellValue(column.ColumnName);
 
 
-                headerRow.GetCell(column.Ordinal).CellStyle = cellstyle;
+                headerRow.GetCell(column.Ordinal).CellStyle = headerCellStyle;
             }
 
 
@@ -1088,7 +1088,7 @@ public abstract class ProjBasePage : System.Web.UI.Page
                     {
                         dataRow.CreateCell(column.Ordinal).SetCellValue(Convert.ToDouble(row[column].ToString()));
 
-                        dataRow.GetCell(column.Ordinal).CellStyle = cellStyle1;
+                        dataRow.GetCell(column.Ordinal).CellStyle = dataCellStyle;
                         dataRow.GetCell(column.Ordinal).SetCellType(NPOI.SS.UserModel.CellType.Numeric);
                     }
                     else
@@ -1096,7 +1096,7 @@ public abstract class ProjBasePage : System.Web.UI.Page
                         dataRow.CreateCell(column.Ordinal).SetCellValue(row[column].ToString()
                             .Replace("<br/>", "\r\n").Replace("<br>", "\r\n").Replace("<BR/>", "\r\n").Replace("<BR>", "\r\n").Replace("&nbsp;", " "));
 
-                        dataRow.GetCell(column.Ordinal).CellStyle = cellStyle1;
+                        dataRow.GetCell(column.Ordinal).CellStyle = dataCellStyle;
                     }
                 }
                 iRow++;
@@ -1313,7 +1313,7 @@ public abstract class ProjBasePage : System.Web.UI.Page
                 foreach (KeyValuePair<string, string> pair in lstParam)
 
                     //把XML標記置換為傳入值(Key XML標記  Value Value)
-                    sXMLText = sXMLText.Replace(pair.Key.ToString(), pair.Value.ToString());
+                    sXMLText = sXMLText.Replace(pair.Key, pair.Value);
             }
 
             //關檔
@@ -1339,30 +1339,30 @@ public abstract class ProjBasePage : System.Web.UI.Page
             wordApp.Visible = false;
 
             //將WORD開啟後填入此內容
-            object oMissiong = System.Reflection.Missing.Value;
+            object oMissing = System.Reflection.Missing.Value;
 
             //設置參數讓系統於開啟檔案不會跳出訊息
             object readOnly = false;
 
             //設置開啟的的WORD檔存在物件
-            Microsoft.Office.Interop.Word._Document oDoc = wordApp.Documents.Open(ref pathNew, ref readOnly, ref oMissiong, ref oMissiong, ref oMissiong, ref oMissiong, ref oMissiong, ref oMissiong, ref oMissiong, ref oMissiong, ref oMissiong, ref oMissiong, ref oMissiong, ref oMissiong, ref oMissiong, ref oMissiong);
+            Microsoft.Office.Interop.Word._Document oDoc = wordApp.Documents.Open(ref pathNew, ref readOnly, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing);
 
             //將XML檔案另存為
             //在據指定格式的新檔案
             object oPathDoc = sPathDoc;
-            object oFormnatDoc = Microsoft.Office.Interop.Word.WdSaveFormat.wdFormatDocument;
-            oDoc.SaveAs(ref oPathDoc, ref oFormnatDoc, ref oMissiong, ref oMissiong, ref oMissiong, ref oMissiong, ref oMissiong, ref oMissiong, ref oMissiong, ref oMissiong, ref oMissiong, ref oMissiong, ref oMissiong, ref oMissiong, ref oMissiong, ref oMissiong);
+            object oFormatDoc = Microsoft.Office.Interop.Word.WdSaveFormat.wdFormatDocument;
+            oDoc.SaveAs(ref oPathDoc, ref oFormatDoc, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing);
 
 
 
             //關閉新產出的檔案
-            oDoc.Close(ref oMissiong, ref oMissiong, ref oMissiong);
+            oDoc.Close(ref oMissing, ref oMissing, ref oMissing);
 
             //釋出COM所有實體所佔用的記體
             //程式執行至此處、WORD檔尚未被釋出
             //其中的PROCESS的worker process會浮出
             //需強制釋出否則檔案會被鎖住無法刪除
-            wordApp.Quit(ref oMissiong, ref oMissiong, ref oMissiong);
+            wordApp.Quit(ref oMissing, ref oMissing, ref oMissing);
 
             //釋出WORD所佔用的伺服器資源
             oDoc = null;
@@ -1453,7 +1453,7 @@ public abstract class ProjBasePage : System.Web.UI.Page
 
                     //把RPT標記置換為傳入值(Key RPT標記  Value Value)
                     //使用時必須把RPT報表的標記名稱設定為Field 不設定PameterField抓不到資料)
-                    rpt.SetParameterValue(pair.Key.ToString(), pair.Value.ToString());
+                    rpt.SetParameterValue(pair.Key, pair.Value);
             }
 
             //設定傳出為Stream
@@ -1580,7 +1580,7 @@ public abstract class ProjBasePage : System.Web.UI.Page
         try
         {
             byte[] cv = ProjBasePage.GetHtmlPdfContent(sText, docOrien, fMargin, page);
-            int len = Convert.ToInt32(cv.Length);
+            int len = cv.Length;
             page.Response.Clear();
             page.Response.ClearHeaders();
             page.Response.Buffer = true;
@@ -1628,7 +1628,7 @@ public abstract class ProjBasePage : System.Web.UI.Page
             HtmlToPdf.Options.PageSize = new SizeF(artWidth, artHeight);
 
 
-            HtmlToPdf.Options.OutputArea = new RectangleF(fMargin, fMargin, artWidth - (float)fMargin * 2, artHeight - (float)fMargin * 2);
+            HtmlToPdf.Options.OutputArea = new RectangleF(fMargin, fMargin, artWidth - fMargin * 2, artHeight - fMargin * 2);
             HtmlToPdf.Options.NoCache = true;
             HtmlToPdf.Options.NoLink = true;
 
