@@ -26,7 +26,7 @@ public class Mail : IDisposable
         // 沒有任何動作
     }
     /// <summary>
-    /// 加入uml address/displayname
+    /// 加入mail address/displayname
     /// </summary>
     /// <param name="sEmail"></param>
     public void addRecipient(string sEmail)
@@ -229,7 +229,7 @@ public class FileManager
         string sOldFileNames = "";
         List<string> lstOldFileNames = new List<string>();
         List<int> lstOldFileCount = new List<int>();
-        bool state;
+        bool bFound;
         string sReturn;
         try
         {
@@ -255,15 +255,15 @@ public class FileManager
                     // referenced several times is listed once here and counted below.
                     foreach (string sFile in sOldFileNames.Split(','))
                     {
-                        state = false;
+                        bFound = false;
                         for (int i = 0; i < lstOldFileNames.Count; i++)
                         {
                             if (sFile == lstOldFileNames[i])
                             {
-                                state = true;
+                                bFound = true;
                             }
                         }
-                        if (!state)
+                        if (!bFound)
                         {
                             lstOldFileNames.Add(sFile);
                         }

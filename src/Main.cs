@@ -236,7 +236,7 @@ public class Main
         request.Method = "GET";
         request.CookieContainer = objCookies;  //引入cookie
 
-        HttpWebResponse response = (HttpWebResponse)request.GetResponse() as HttpWebResponse;
+        HttpWebResponse response = (HttpWebResponse)request.GetResponse();
         Stream stream = response.GetResponseStream(); //此時cookie由CookieContainer帶出來了
         StreamReader reader = new StreamReader(stream, System.Text.Encoding.Default);
         string strResponse = reader.ReadToEnd(); //讀取頁面
@@ -306,17 +306,17 @@ public class Main
         // A school year starts in August: months 08 to 12 keep the calendar year, and 01 to 07
         // belong to the year before. 11203 gives 111 and 11209 gives 112. A month outside 01 to 12
         // returns an empty string.
-        switch (ym.ToString().Substring(3, 2))
+        switch (ym.Substring(3, 2))
         {
             case "08":
             case "09":
             case "10":
             case "11":
             case "12":
-                e = (int.Parse(ym.ToString().Substring(0, 3))).ToString();
+                e = int.Parse(ym.Substring(0, 3)).ToString();
                 break;
             case "01":
-                e = (int.Parse(ym.ToString().Substring(0, 3))-1).ToString();
+                e = (int.Parse(ym.Substring(0, 3))-1).ToString();
                 break;
             case "02":
             case "03":
@@ -324,7 +324,7 @@ public class Main
             case "05":
             case "06":
             case "07":
-                e = (int.Parse(ym.ToString().Substring(0, 3))-1).ToString();
+                e = (int.Parse(ym.Substring(0, 3))-1).ToString();
                 break;
         }
 
@@ -344,17 +344,17 @@ public class Main
         // Semester 1 runs from August to January and semester 2 from February to July. The result
         // is the school year followed by the semester digit: 11301 gives 1121 and 11203 gives
         // 1112.
-        switch (ym.ToString().Substring(3, 2))
+        switch (ym.Substring(3, 2))
         {
             case "08":
             case "09":
             case "10":
             case "11":
             case "12":
-                e = (int.Parse(ym.ToString().Substring(0, 3))).ToString()+"1";
+                e = int.Parse(ym.Substring(0, 3)).ToString()+"1";
                 break;
             case "01":
-                e = (int.Parse(ym.ToString().Substring(0, 3)) - 1).ToString()+"1";
+                e = (int.Parse(ym.Substring(0, 3)) - 1).ToString()+"1";
                 break;
             case "02":
             case "03":
@@ -362,7 +362,7 @@ public class Main
             case "05":
             case "06":
             case "07":
-                e = (int.Parse(ym.ToString().Substring(0, 3)) - 1).ToString()+"2";
+                e = (int.Parse(ym.Substring(0, 3)) - 1).ToString()+"2";
                 break;
         }
 

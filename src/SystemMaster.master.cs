@@ -605,7 +605,7 @@ public abstract class ProjMasterPage : System.Web.UI.MasterPage
                 }
                 else if (s.Contains("txtid") || s.Contains("txtpwd"))
                 {
-                    _url = _url.Replace("&" + s, "").Replace("&" + s, "");
+                    _url = _url.Replace("&" + s, "");
                 }
             }
         }

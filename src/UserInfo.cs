@@ -141,20 +141,20 @@ public class UserInfo
             //若為沒附加功能的使用者：登入時-->沒附加功能ID,登入後-->登入者的系統整合帳號
             if (drLogin != null && sNewID == "")
             {
-                DataRow drR2 = dtLogin.NewRow();
-                drR2["login_UserId"] = drLogin["USERID"].ToString().Trim();
-                drR2["login_UserName"] = drLogin["NAME"].ToString().Trim();
-                drR2["login_DeptCode"] = drLogin["DEPT"].ToString().Trim();
-                drR2["login_DeptName"] = GetDeptName(drLogin["DEPT"].ToString().Trim());
-                drR2["login_SysType"] = drLogin["SYSTYPE"].ToString().Trim();
+                DataRow drPlain = dtLogin.NewRow();
+                drPlain["login_UserId"] = drLogin["USERID"].ToString().Trim();
+                drPlain["login_UserName"] = drLogin["NAME"].ToString().Trim();
+                drPlain["login_DeptCode"] = drLogin["DEPT"].ToString().Trim();
+                drPlain["login_DeptName"] = GetDeptName(drLogin["DEPT"].ToString().Trim());
+                drPlain["login_SysType"] = drLogin["SYSTYPE"].ToString().Trim();
                 // Reads the role that sits at the same position as sysKind in the comma list of
                 // system types. See SplitGroupName for the alignment rule.
-                drR2["login_Group"] = SplitGroupName(drLogin["SYSTYPE"].ToString(), drLogin["GROUP"].ToString(), sysKind);
-                drR2["UserId"] = drLogin["USERID"].ToString().Trim();
-                drR2["UserName"] = drLogin["NAME"].ToString().Trim();
-                drR2["DeptCode"] = drLogin["DEPT"].ToString().Trim();
-                drR2["DeptName"] = drR2["login_DeptName"];
-                UserInfo UserInfo = new UserInfo(drR2);
+                drPlain["login_Group"] = SplitGroupName(drLogin["SYSTYPE"].ToString(), drLogin["GROUP"].ToString(), sysKind);
+                drPlain["UserId"] = drLogin["USERID"].ToString().Trim();
+                drPlain["UserName"] = drLogin["NAME"].ToString().Trim();
+                drPlain["DeptCode"] = drLogin["DEPT"].ToString().Trim();
+                drPlain["DeptName"] = drPlain["login_DeptName"];
+                UserInfo UserInfo = new UserInfo(drPlain);
 
                 return UserInfo.GetCurrent();
             }
@@ -163,21 +163,21 @@ public class UserInfo
             if (drLogin != null && sNewID != "")
             {
                 //登入時-->登入系統整合帳號，登入後-->附加功能ID
-                DataRow drR1 = dtLogin.NewRow();
-                drR1["login_UserId"] = drLogin["USERID"].ToString().Trim();
-                drR1["login_UserName"] = drLogin["NAME"].ToString().Trim();
-                drR1["login_DeptCode"] = drLogin["DEPT"].ToString().Trim();
-                drR1["login_DeptName"] = GetDeptName(drLogin["DEPT"].ToString().Trim());
-                drR1["login_SysType"] = drLogin["SYSTYPE"].ToString().Trim();
-                drR1["login_Group"] = SplitGroupName(drLogin["SYSTYPE"].ToString(), drLogin["GROUP"].ToString(), sysKind);
+                DataRow drAttach = dtLogin.NewRow();
+                drAttach["login_UserId"] = drLogin["USERID"].ToString().Trim();
+                drAttach["login_UserName"] = drLogin["NAME"].ToString().Trim();
+                drAttach["login_DeptCode"] = drLogin["DEPT"].ToString().Trim();
+                drAttach["login_DeptName"] = GetDeptName(drLogin["DEPT"].ToString().Trim());
+                drAttach["login_SysType"] = drLogin["SYSTYPE"].ToString().Trim();
+                drAttach["login_Group"] = SplitGroupName(drLogin["SYSTYPE"].ToString(), drLogin["GROUP"].ToString(), sysKind);
 
                 // A linked ID with no SYS_USERBASE row shows the signed-in account itself.
                 drNew = ProjSystem(sNewID) ?? drLogin;
-                drR1["UserId"] = drNew["USERID"].ToString().Trim();
-                drR1["UserName"] = drNew["NAME"].ToString().Trim();
-                drR1["DeptCode"] = drNew["DEPT"].ToString().Trim();
-                drR1["DeptName"] = GetDeptName(drNew["DEPT"].ToString().Trim());
-                UserInfo UserInfo = new UserInfo(drR1);
+                drAttach["UserId"] = drNew["USERID"].ToString().Trim();
+                drAttach["UserName"] = drNew["NAME"].ToString().Trim();
+                drAttach["DeptCode"] = drNew["DEPT"].ToString().Trim();
+                drAttach["DeptName"] = GetDeptName(drNew["DEPT"].ToString().Trim());
+                UserInfo UserInfo = new UserInfo(drAttach);
 
                 return UserInfo.GetCurrent();
             }
@@ -649,9 +649,9 @@ public class UserInfo
                 {
                     foreach (KeyValuePair<string, string> keyVal in lstParam)
                     {
-                        if (obj.Name == keyVal.Key.ToString())
+                        if (obj.Name == keyVal.Key)
                         {
-                            obj.Value = keyVal.Value.ToString();
+                            obj.Value = keyVal.Value;
                         }
                     }
                 }
