@@ -3,7 +3,7 @@ using System.Drawing;
 using System.IO;
 using Xunit;
 
-// The jobs that need no site: L2 (school year and semester), L6 (images), L12 (Excel), GenMsgObj.
+// What needs no site: school year and semester, images, Excel, message objects.
 public class CalcTests
 {
     [Fact]
@@ -154,7 +154,7 @@ public class CalcTests
         Assert.Equal(new object[] { "a", System.DBNull.Value, "c" }, t.Rows[1].ItemArray);
         Assert.Equal(2, ProjBasePage.RenderDataTableFromExcel(new MemoryStream(xlsT.ToArray()), 0, 1).Rows.Count);
 
-        string file = Path.Combine(Path.GetTempPath(), "L12-" + System.Guid.NewGuid() + ".xls");
+        string file = Path.Combine(Path.GetTempPath(), "excel-" + System.Guid.NewGuid() + ".xls");
         ProjBasePage.RenderDataTableToExcel(Table("F"), file);
         Assert.Equal(2, ProjBasePage.RenderDataTableFromExcel(File.OpenRead(file), 0, 0).Rows.Count);
         File.Delete(file);

@@ -7,8 +7,7 @@ using System.Text;
 using System.Threading;
 using Xunit;
 
-// The calls that the site's pages make (L1, L3-L5, L7-L11, L13-L18), each through the caller
-// page on the started site.
+// The calls that the site's pages make, each through the caller page on the started site.
 public class CallTests
 {
     /// <summary>A target system on loopback that keeps its connections alive, as a web server does: its sign-in
@@ -54,7 +53,7 @@ public class CallTests
     }
 
     [Fact]
-    public void L1_ProxySignInPostsTheFormAndReadsTheReply()
+    public void ProxySignInPostsTheFormAndReadsTheReply()
     {
         Site.Sql("delete from SYS_USERATTACH where UA_ID='demo'");
         Site.Sql("delete from SYS_USERPROFILE where UPF_USERID='demo'");
@@ -92,7 +91,7 @@ public class CallTests
     static string State(string date) { return Site.Scalar("select REC_REPSTATE from OBS_RECORD where REC_ENTERDATE=?", date); }
 
     [Fact]
-    public void L3_RecordStageTransitionWithItsLog()
+    public void RecordStageTransitionWithItsLog()
     {
         Site.Sql("delete from OBS_RECORD where REC_ENTERDATE like '1999%'");
         Site.Sql("delete from SYS_DEPT where DPT_DEPTCODE='D01'");
@@ -135,10 +134,10 @@ public class CallTests
     }
 
     [Fact]
-    public void L4_MailIsSentAndValidated()
+    public void MailIsSentAndValidated()
     {
         Site s = new Site();
-        string subject = "L4-" + Guid.NewGuid().ToString("N");
+        string subject = "mail-" + Guid.NewGuid().ToString("N");
         Assert.Equal("發送成功", s.Call("mail&to=a@example.com&subject=" + subject + "&content=" + Site.E("&lt;b&gt;bold&lt;/b&gt;")).Trim());
         string m = Received(subject);
         Assert.Contains("To: \"=?utf-8?Q?=E6=94=B6=E4=BB=B6=E4=BA=BA?=\" <a@example.com>", m);
@@ -157,7 +156,7 @@ public class CallTests
     }
 
     [Fact]
-    public void L5_FileUsageIsRecounted()
+    public void FileUsageIsRecounted()
     {
         Site.Sql("drop table if exists TST_DOC");
         Site.Sql("create table TST_DOC (DOC_FILES varchar(100))");
@@ -191,7 +190,7 @@ public class CallTests
     const string WebConfigConn = "Driver={PostgreSQL Unicode};Server=127.0.0.1;Port=5432;Database=proj;Uid=proj;Pwd=proj";
 
     [Fact]
-    public void L7_ConnectionsAndSettings()
+    public void ConnectionsAndSettings()
     {
         Site.Sql("delete from SYS_CONN");
         Site.Sql("insert into SYS_CONN (CONN_DSNNAME, CONN_DSN) values ('DSN1', 'Driver=X;Server=s')");
@@ -226,7 +225,7 @@ public class CallTests
     }
 
     [Fact]
-    public void L8_WordLists()
+    public void WordLists()
     {
         Site.Sql("delete from SYS_WORD where WD_TYPE='GENDER'");
         Site.Sql("insert into SYS_WORD values ('GENDER', '1', '男', 2), ('GENDER', '0', '女', 1)");
@@ -238,7 +237,7 @@ public class CallTests
     }
 
     [Fact]
-    public void L9_MessageObjectsAndUrls()
+    public void MessageObjectsAndUrls()
     {
         Site s = new Site();
         Assert.Equal(new[] { "{\"type\": \"error\",\"key\": \"k\",\"msg\": \"m\"}", Site.Root + "Modules/a.aspx", Site.Root + "Modules/a.aspx" },
@@ -261,15 +260,15 @@ public class CallTests
     }
 
     [Fact]
-    public void L10_ErrorLogFileAndTable()
+    public void ErrorLogFileAndTable()
     {
         Site s = new Site();
-        string local = "L10-" + Guid.NewGuid().ToString("N");
+        string local = "error-" + Guid.NewGuid().ToString("N");
         s.Call("error&msg=" + local);
         Assert.Contains("例外資訊：" + Environment.NewLine + local, Site.ErrorLogText());
         Assert.Equal("0", Site.Scalar("select count(*) from SYS_ERRORLOG where EL_EXCEPTION=?", local));
 
-        string remote = "L10-" + Guid.NewGuid().ToString("N");
+        string remote = "error-" + Guid.NewGuid().ToString("N");
         GetFrom127002("Tests/Calls/Calls.aspx?op=error&msg=" + remote);
         Assert.Contains(remote, Site.ErrorLogText());
         Assert.Equal("admin|127.0.0.2|admin|" + (DateTime.Now.Year - 1911) + DateTime.Now.ToString("MMdd"),
@@ -278,7 +277,7 @@ public class CallTests
     }
 
     [Fact]
-    public void L11_PageHelpers()
+    public void PageHelpers()
     {
         Site s = new Site();
         s.Call("login&id=demo");
@@ -304,7 +303,7 @@ public class CallTests
     }
 
     [Fact]
-    public void L12_ExcelToTheResponse()
+    public void ExcelToTheResponse()
     {
         Site s = new Site();
         s.Get(Site.Calls + "excel&name=" + Site.E("名單"));
@@ -316,7 +315,7 @@ public class CallTests
     }
 
     [Fact]
-    public void L13_WordFromAnXmlTemplate()
+    public void WordFromAnXmlTemplate()
     {
         Site s = new Site();
         string doc = s.Get(Site.Calls + "worddoc&file=letter.xml&p_applydate=2026/12/14&p_applicant=" + Site.E("王小明"));
@@ -331,7 +330,7 @@ public class CallTests
     }
 
     [Fact]
-    public void L14_CrystalReportExport()
+    public void CrystalReportExport()
     {
         Site s = new Site();
         string pdf = s.Get(Site.Calls + "crystal&file=report.rpt&name=Scores&mode=attach&p_title=T1");
@@ -354,7 +353,7 @@ public class CallTests
     }
 
     [Fact]
-    public void L15_PdfEndsBehindTheLicenceCheck()
+    public void PdfEndsBehindTheLicenceCheck()
     {
         Site s = new Site();
         Assert.Contains("newAlert('網址請加http')", s.Get(Site.Calls + "urlpdf&name=a&url=www.example.com"));
@@ -363,7 +362,7 @@ public class CallTests
     }
 
     [Fact]
-    public void L16_UserAccounts()
+    public void UserAccounts()
     {
         Site.Sql("delete from SYS_USERATTACH");
         Site.Sql("delete from SYS_USERBASE where UB_USERID like 'Z6789%' or UB_USERID in ('att1')");
@@ -427,7 +426,7 @@ public class CallTests
     }
 
     [Fact]
-    public void L17_GrantsAndRevokesWithParents()
+    public void GrantsAndRevokesWithParents()
     {
         Site.Sql("delete from SYS_PGM where PGM_ID in ('ROOT','MENU1','P1','P2')");
         Site.Sql("delete from SYS_PGMGRP where PG_GRPID='u17'");
@@ -448,7 +447,7 @@ public class CallTests
     }
 
     [Fact]
-    public void L18_UsageStatistics()
+    public void UsageStatistics()
     {
         Site.Sql("delete from SYS_LOG where LOG_USERID in ('u18','u19')");
         Site.Sql("delete from SYS_COUNTUSER where CU_USERID in ('u18','u19')");

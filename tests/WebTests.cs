@@ -3,13 +3,13 @@ using System.IO;
 using System.Net;
 using Xunit;
 
-// The web jobs W1-W7, through the started site.
+// Sign-in, pages, master page, sign-out and iframe, through the started site.
 public class WebTests
 {
     const string Program = "Modules/Main/Default.aspx";
 
     [Fact]
-    public void W1_SignInChecksThePassword()
+    public void SignInChecksThePassword()
     {
         Site.Sql("delete from SYS_USERATTACH where UA_ID='demo'");
         Site s = new Site();
@@ -29,7 +29,7 @@ public class WebTests
     }
 
     [Fact]
-    public void W2_LoginGateAndLastUrl()
+    public void LoginGateAndLastUrl()
     {
         Site s = new Site();
         s.Get(Program);
@@ -48,11 +48,11 @@ public class WebTests
     }
 
     [Fact]
-    public void W3_ProgramAuthorityAndTitle()
+    public void ProgramAuthorityAndTitle()
     {
-        Site.AddUser("w3user", "staff");
+        Site.AddUser("staffuser", "staff");
         Site s = new Site();
-        Assert.True(s.SignIn("w3user", "pw"));
+        Assert.True(s.SignIn("staffuser", "pw"));
         string denied = s.Get(Program);
         Assert.Contains("l10n_Common.accessDeny", denied);
         Assert.DoesNotContain("id=\"program\"", denied);
@@ -61,7 +61,7 @@ public class WebTests
         try
         {
             Site granted = new Site();
-            Assert.True(granted.SignIn("w3user", "pw"));
+            Assert.True(granted.SignIn("staffuser", "pw"));
             string page = granted.Get(Program);
             Assert.Contains("<title>\n\t系統首頁\n</title>", page.Replace("\r", ""));
             Assert.Contains("<h1 id=\"program\">系統首頁</h1>", page);
@@ -72,29 +72,29 @@ public class WebTests
         }
 
         // A grant to a group of the user's counts while the group is in force (ROC dates).
-        Site.Sql("delete from SYS_GRP where GRP_ID like 'W3%'");
-        Site.Sql("delete from SYS_GRPUSER where GU_GRPID like 'W3%'");
-        Site.Sql("insert into SYS_GRP values ('admin','W3OPEN',1,'1000101',''), ('admin','W3ENDED',1,'1000101','1100101')");
-        Site.Sql("insert into SYS_GRPUSER values ('admin','W3OPEN','w3user'), ('admin','W3ENDED','w3user')");
+        Site.Sql("delete from SYS_GRP where GRP_ID like 'TESTGRP%'");
+        Site.Sql("delete from SYS_GRPUSER where GU_GRPID like 'TESTGRP%'");
+        Site.Sql("insert into SYS_GRP values ('admin','TESTGRPOPEN',1,'1000101',''), ('admin','TESTGRPENDED',1,'1000101','1100101')");
+        Site.Sql("insert into SYS_GRPUSER values ('admin','TESTGRPOPEN','staffuser'), ('admin','TESTGRPENDED','staffuser')");
         try
         {
-            Site.Sql("insert into SYS_PGMGRP (PG_SYSTYPE, PG_PGMID, PG_GRPID) values ('admin','MAIN01','W3ENDED')");
+            Site.Sql("insert into SYS_PGMGRP (PG_SYSTYPE, PG_PGMID, PG_GRPID) values ('admin','MAIN01','TESTGRPENDED')");
             Site ended = new Site();
-            Assert.True(ended.SignIn("w3user", "pw"));
+            Assert.True(ended.SignIn("staffuser", "pw"));
             Assert.Contains("l10n_Common.accessDeny", ended.Get(Program));
-            Site.Sql("insert into SYS_PGMGRP (PG_SYSTYPE, PG_PGMID, PG_GRPID) values ('admin','MAIN01','W3OPEN')");
+            Site.Sql("insert into SYS_PGMGRP (PG_SYSTYPE, PG_PGMID, PG_GRPID) values ('admin','MAIN01','TESTGRPOPEN')");
             Site open = new Site();
-            Assert.True(open.SignIn("w3user", "pw"));
+            Assert.True(open.SignIn("staffuser", "pw"));
             Assert.Contains("<h1 id=\"program\">系統首頁</h1>", open.Get(Program));
         }
         finally
         {
-            Site.Sql("delete from SYS_PGMGRP where PG_GRPID like 'W3%'");
+            Site.Sql("delete from SYS_PGMGRP where PG_GRPID like 'TESTGRP%'");
         }
     }
 
     [Fact]
-    public void W4_PageHeadScriptsStylesThemesAndCookies()
+    public void PageHeadScriptsStylesThemesAndCookies()
     {
         Directory.CreateDirectory(Path.Combine(Site.Dir, "Css/JQueryUI/smoothness"));
         Site s = new Site();
@@ -129,12 +129,12 @@ public class WebTests
     }
 
     [Fact]
-    public void W5_MasterCountersAnnouncementsAndVisitLog()
+    public void MasterCountersAnnouncementsAndVisitLog()
     {
         Site.Sql("delete from SYS_COMMERCIAL");
         Site.Sql("insert into SYS_COMMERCIAL values ('admin', 1, 't', '公告一', localtimestamp - interval '1 hour', localtimestamp + interval '1 hour', 3)");
         Site.Sql("insert into SYS_COMMERCIAL values ('admin', 2, 't', '已過期', localtimestamp - interval '2 hour', localtimestamp - interval '1 hour', 0)");
-        Site.AddUser("w5admin", "administrator");
+        Site.AddUser("adminuser", "administrator");
         try
         {
             Site a = new Site(), b = new Site();
@@ -160,19 +160,19 @@ public class WebTests
             Assert.Contains("newAlert('公告一<br/>公告二<br/>')", b.Get(Program + "?first=true"));
 
             Site admin = new Site();
-            Assert.True(admin.SignIn("w5admin", "pw"));
-            Site.Sql("insert into SYS_PGMGRP (PG_SYSTYPE, PG_PGMID, PG_GRPID) values ('admin','MAIN01','w5admin')");
+            Assert.True(admin.SignIn("adminuser", "pw"));
+            Site.Sql("insert into SYS_PGMGRP (PG_SYSTYPE, PG_PGMID, PG_GRPID) values ('admin','MAIN01','adminuser')");
             Assert.DoesNotContain("公告一", admin.Get(admin.Location));
         }
         finally
         {
             Site.Sql("delete from SYS_COMMERCIAL");
-            Site.Sql("delete from SYS_PGMGRP where PG_GRPID='w5admin'");
+            Site.Sql("delete from SYS_PGMGRP where PG_GRPID='adminuser'");
         }
     }
 
     [Fact]
-    public void W6_SignOutKeepsStatistics()
+    public void SignOutKeepsStatistics()
     {
         Site.Sql("delete from SYS_COUNTUSER where CU_USERID='demo'");
         Site s = new Site();
@@ -189,7 +189,7 @@ public class WebTests
     }
 
     [Fact]
-    public void W7_UrlShownInAnIframe()
+    public void UrlShownInAnIframe()
     {
         Site s = new Site();
         Assert.True(s.SignIn("demo", "demo1234"));
