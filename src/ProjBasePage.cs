@@ -669,8 +669,7 @@ public abstract class ProjBasePage : System.Web.UI.Page
         BaseClass.Data.DBParams pms = new BaseClass.Data.DBParams();
         pms.Add(new BaseClass.Data.DBParam("@PGM_SYSTYPE", ProjSettings.SystemKind));
         pms.Add(new BaseClass.Data.DBParam("@PGM_ID", ProgramId));
-        string okUrl = ProjSettings.ResoveURL(this.Ap_SqlDB.QueryFld<string>(sSql, pms.ToArray(), ""), this.Page);
-        return okUrl;
+        return ProjSettings.ResoveURL(this.Ap_SqlDB.QueryFld<string>(sSql, pms.ToArray(), ""), this.Page);
     }
     protected string GetEncryptKey()
     {

@@ -352,9 +352,7 @@ public abstract class ProjMasterPage : System.Web.UI.MasterPage
                 break;
             case "folderAmount":
                 strBanner = System.IO.Directory.GetDirectories(page.Request.PhysicalApplicationPath + "Common/Images", "Banner" + "*");
-                int iCount;
-                iCount = strBanner.Length;
-                strReturn = iCount.ToString();
+                strReturn = strBanner.Length.ToString();
                 break;
             case "bannerAmount":
                 // The folder is created when it is absent, so the count returns 0 instead of
@@ -364,8 +362,7 @@ public abstract class ProjMasterPage : System.Web.UI.MasterPage
                     System.IO.Directory.CreateDirectory(page.Request.PhysicalApplicationPath + "Common/Images/Banner" + GetBanner("systemKind", page));
                 }
                 strBanner = System.IO.Directory.GetFiles(page.Request.PhysicalApplicationPath + "Common/Images/Banner" + GetBanner("systemKind", page), "banner" + "*");
-                iCount = strBanner.Length;
-                strReturn = iCount.ToString();
+                strReturn = strBanner.Length.ToString();
                 break;
             case "systemKind":
                 // Both branches return "", so every system kind currently resolves to the plain
