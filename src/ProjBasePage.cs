@@ -1312,7 +1312,7 @@ public abstract class ProjBasePage : System.Web.UI.Page
                 foreach (KeyValuePair<string, string> pair in lstParam)
 
                     //把XML標記置換為傳入值(Key XML標記  Value Value)
-                    sXMLText = sXMLText.Replace(pair.Key, pair.Value);
+                    sXMLText = sXMLText.Replace(pair.Key, pair.Value.ToString());
             }
 
             //關檔
@@ -1452,7 +1452,7 @@ public abstract class ProjBasePage : System.Web.UI.Page
 
                     //把RPT標記置換為傳入值(Key RPT標記  Value Value)
                     //使用時必須把RPT報表的標記名稱設定為Field 不設定PameterField抓不到資料)
-                    rpt.SetParameterValue(pair.Key, pair.Value);
+                    rpt.SetParameterValue(pair.Key, pair.Value.ToString());
             }
 
             //設定傳出為Stream

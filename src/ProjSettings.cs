@@ -111,7 +111,7 @@ public class ProjSettings
     {
         ConnectionStringSettings OdbcConnString;
         string str = "";
-        if (HttpContext.Current.Cache[kind + "ODBC"] == null)
+        if (HttpContext.Current.Cache[kind.ToString() + "ODBC"] == null)
         {
             using (DB db = DB.CreateDB(ProjSettings.SystemID))
             {
@@ -125,7 +125,7 @@ public class ProjSettings
                 sSql += " where CONN_DSNNAME=?";
 
                 DBParams param = new DBParams();
-                param.Add(new DBParam("@CONN_DSNNAME", kind));
+                param.Add(new DBParam("@CONN_DSNNAME", kind.ToString()));
 
                 if (db.Query(ref DT, sSql, param.ToArray()))
                 {
@@ -149,19 +149,19 @@ public class ProjSettings
                 OdbcConnString.ConnectionString = str;
                 OdbcConnString.ProviderName = "System.Data.Odbc";
 
-                if (ProjSettings.SystemID.Contains(kind))
+                if (ProjSettings.SystemID.Contains(kind.ToString()))
                 {
                     OdbcConnString.ConnectionString = db.ConnectionString;
                     OdbcConnString.ProviderName = db.ProviderName;
                 }
 
-                HttpContext.Current.Cache.Insert(kind + "ODBC", OdbcConnString, null,
+                HttpContext.Current.Cache.Insert(kind.ToString() + "ODBC", OdbcConnString, null,
                     System.Web.Caching.Cache.NoAbsoluteExpiration, TimeSpan.FromMinutes(1));
             }
         }
         else
         {
-            OdbcConnString = (ConnectionStringSettings)HttpContext.Current.Cache[kind + "ODBC"];
+            OdbcConnString = (ConnectionStringSettings)HttpContext.Current.Cache[kind.ToString() + "ODBC"];
         }
 
         return OdbcConnString;
@@ -265,7 +265,7 @@ public class ProjSettings
     {
         ConnectionStringSettings SqlClientConnString;
         string str = "";
-        if (HttpContext.Current.Cache[kind + "SqlClient"] == null)
+        if (HttpContext.Current.Cache[kind.ToString() + "SqlClient"] == null)
         {
             using (DB db = DB.CreateDB(ProjSettings.SystemID))
             {
@@ -279,7 +279,7 @@ public class ProjSettings
                 sSql += " where CONN_DSNNAME=?";
 
                 DBParams param = new DBParams();
-                param.Add(new DBParam("@CONN_DSNNAME", kind));
+                param.Add(new DBParam("@CONN_DSNNAME", kind.ToString()));
 
                 if (db.Query(ref DT, sSql, param.ToArray()))
                 {
@@ -303,7 +303,7 @@ public class ProjSettings
                 SqlClientConnString.ConnectionString = str;
                 SqlClientConnString.ProviderName = "System.Data.SqlClient";
 
-                if (ProjSettings.SystemID.Contains(kind))
+                if (ProjSettings.SystemID.Contains(kind.ToString()))
                 {
                     str = "";
                     foreach (string sEntry in db.ConnectionString.Split(';'))
@@ -333,13 +333,13 @@ public class ProjSettings
                     SqlClientConnString.ProviderName = "System.Data.SqlClient";
                 }
                 
-                HttpContext.Current.Cache.Insert(kind + "SqlClient", SqlClientConnString, null,
+                HttpContext.Current.Cache.Insert(kind.ToString() + "SqlClient", SqlClientConnString, null,
                     System.Web.Caching.Cache.NoAbsoluteExpiration, TimeSpan.FromMinutes(1));
             }
         }
         else
         {
-            SqlClientConnString = (ConnectionStringSettings)HttpContext.Current.Cache[kind + "SqlClient"];
+            SqlClientConnString = (ConnectionStringSettings)HttpContext.Current.Cache[kind.ToString() + "SqlClient"];
         }
 
         return SqlClientConnString;
@@ -415,7 +415,7 @@ public class ProjSettings
         ConnectionStringSettings OdbcConnString;
         string str = "";
         string provider = "";
-        if (HttpContext.Current.Cache[kind + "Other"] == null)
+        if (HttpContext.Current.Cache[kind.ToString() + "Other"] == null)
         {
             using (DB db = DB.CreateDB(ProjSettings.SystemID))
             {
@@ -429,7 +429,7 @@ public class ProjSettings
                 sSql += " where CONN_DSNNAME=?";
 
                 DBParams param = new DBParams();
-                param.Add(new DBParam("@CONN_DSNNAME", kind));
+                param.Add(new DBParam("@CONN_DSNNAME", kind.ToString()));
 
                 if (db.Query(ref DT, sSql, param.ToArray()))
                 {
@@ -453,18 +453,18 @@ public class ProjSettings
                 OdbcConnString.ConnectionString = str;
                 OdbcConnString.ProviderName = provider;
 
-                if (ProjSettings.SystemID.Contains(kind))
+                if (ProjSettings.SystemID.Contains(kind.ToString()))
                 {
                     OdbcConnString.ConnectionString = db.ConnectionString;
                 }
 
-                HttpContext.Current.Cache.Insert(kind + "Other", OdbcConnString, null,
+                HttpContext.Current.Cache.Insert(kind.ToString() + "Other", OdbcConnString, null,
                     System.Web.Caching.Cache.NoAbsoluteExpiration, TimeSpan.FromMinutes(1));
             }
         }
         else
         {
-            OdbcConnString = (ConnectionStringSettings)HttpContext.Current.Cache[kind + "Other"];
+            OdbcConnString = (ConnectionStringSettings)HttpContext.Current.Cache[kind.ToString() + "Other"];
         }
 
         return OdbcConnString;
@@ -983,7 +983,7 @@ public class ProjSettings
     {
         StringBuilder stb = new StringBuilder();
         stb.Append("{");
-        stb.Append("\"type\": \"" + kind + "\",");
+        stb.Append("\"type\": \"" + kind.ToString() + "\",");
         stb.Append("\"key\": \"" + key + "\",");
         stb.Append("\"msg\": \"" + msg + "\"");
         stb.Append("}");

@@ -602,7 +602,7 @@ public abstract class ProjMasterPage : System.Web.UI.MasterPage
                 }
                 else if (s.Contains("txtid") || s.Contains("txtpwd"))
                 {
-                    _url = _url.Replace("&" + s, "");
+                    _url = _url.Replace("&" + s, "").Replace("&" + s, "");
                 }
             }
         }

@@ -651,7 +651,7 @@ public class UserInfo
                     {
                         if (obj.Name == keyVal.Key)
                         {
-                            obj.Value = keyVal.Value;
+                            obj.Value = keyVal.Value.ToString();
                         }
                     }
                 }
